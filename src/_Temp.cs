@@ -1,0 +1,1 @@
+namespace BeetleballReplayMod { internal partial class ReplayNativeUI { } internal partial class ReplayBrowserUI { } }

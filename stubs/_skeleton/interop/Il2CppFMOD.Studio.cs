@@ -1,0 +1,7 @@
+// Stand-in skeleton (not the real library): the type declarations of namespace Il2CppFMOD.Studio; their members live in the partial files of stubs/.
+namespace Il2CppFMOD.Studio
+{
+    public partial struct EventInstance { }
+    public enum PLAYBACK_STATE { }
+    public enum STOP_MODE { }
+}
