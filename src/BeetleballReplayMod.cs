@@ -566,7 +566,7 @@ namespace BeetleballReplayMod
             foreach (char invalid in Path.GetInvalidFileNameChars()) mapName = mapName.Replace(invalid, '_');
             // The timestamp is in local time with dashes in place of colons, which keeps the name
             // valid on Windows and sortable.
-            string baseName = (data.Starred ? "STARRED " : string.Empty) + data.StartedUtc.ToLocalTime().ToString("yyyy-MM-dd_HH-mm-ss")
+            string baseName = (data.Starred ? "STARRED " : string.Empty) + new DateTime(data.StartedUtcTicks, DateTimeKind.Utc).ToLocalTime().ToString("yyyy-MM-dd_HH-mm-ss")
                 + "_" + mapName + "_B" + data.FinalBlueScore + "-R" + data.FinalRedScore;
             string path = Path.Combine(_replayFolder, baseName + ".bbr");
             int duplicate = 2;

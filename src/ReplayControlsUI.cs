@@ -1018,8 +1018,8 @@ internal sealed class ReplayControlsUI
 
         CosmeticType[] types =
         {
-            CosmeticType.BeetleSkins,
-            CosmeticType.HatsCapes,
+            CosmeticType.Skin,
+            CosmeticType.Hat,
             CosmeticType.WingTrail,
             CosmeticType.GoalEffect
         };
@@ -1040,11 +1040,11 @@ internal sealed class ReplayControlsUI
         // so invalidating sets the cached player to null to force a reload on the next draw.
         if (!ReferenceEquals(_cachedCosmeticPlayer, player) || _cachedCosmeticType != selectedType)
             ReloadCosmeticOptions(player, selectedType);
-        if (selectedType == CosmeticType.HatsCapes
+        if (selectedType == CosmeticType.Hat
             && GUI.Button(new Rect(panel.x + 34f, panel.y + 144f, panel.width - 68f, 32f),
                 "Remove all hats and capes", _buttonStyle))
         {
-            _playback.SetPlayerCosmetic(player, CosmeticType.HatsCapes, string.Empty);
+            _playback.SetPlayerCosmetic(player, CosmeticType.Hat, string.Empty);
             // Reloads after a change so the Equipped markers reflect the new state. The reload
             // also resets the page to 0.
             ReloadCosmeticOptions(player, selectedType);
@@ -1427,13 +1427,13 @@ internal sealed class ReplayControlsUI
             TeamType displayedTeam = _playback.GetDisplayedTeam((TeamType)marker.Int0);
             float x = progress.x + Mathf.Clamp01(marker.Time / _playback.Data.Duration) * progress.width;
             Color previous = GUI.color;
-            GUI.color = displayedTeam == TeamType.Team1 ? new Color(0.25f, 0.72f, 1f) : new Color(1f, 0.28f, 0.22f);
+            GUI.color = displayedTeam == TeamType.Blue ? new Color(0.25f, 0.72f, 1f) : new Color(1f, 0.28f, 0.22f);
             Rect rect = new Rect(x - 2f, progress.y - 3f, 4f, progress.height + 6f);
             GUI.Box(rect, string.Empty, _solidStyle);
             GUI.color = previous;
             if (rect.Contains(current.mousePosition))
             {
-                string name = displayedTeam == TeamType.Team1 ? "Blue goal" : "Red goal";
+                string name = displayedTeam == TeamType.Blue ? "Blue goal" : "Red goal";
                 GUI.Label(new Rect(x - 60f, progress.y - 27f, 120f, 22f), name + "  " + ReplayBrowserUI.FormatTime(marker.Time), _centerStyle);
             }
         }

@@ -708,7 +708,7 @@ namespace BeetleballReplayMod
                 if (goal == null || goal.effect == null)
                     continue;
                 float distance = (goal.effect.transform.position -
-                                  replayEvent.Position).sqrMagnitude;
+                                  (Vector3)replayEvent.Position).sqrMagnitude;
                 if (distance < bestDistance)
                 {
                     bestDistance = distance;
@@ -734,7 +734,7 @@ namespace BeetleballReplayMod
                     if (!scene.IsValid() || !scene.isLoaded)
                         continue;
                     float distance = (candidate.transform.position -
-                                      replayEvent.Position).sqrMagnitude;
+                                      (Vector3)replayEvent.Position).sqrMagnitude;
                     // Inactive candidates get a 1,000,000 penalty to their squared distance, about
                     // 1000 units, so an active object is preferred unless the inactive one is much
                     // nearer.
@@ -782,7 +782,7 @@ namespace BeetleballReplayMod
             }
 
             CosmeticDataSO resolved = ResolveCosmetic(
-                CosmeticType.GoalExplosion, effectId, BeetleType.Stag);
+                CosmeticType.GoalEffect, effectId, BeetleType.Stag);
             GoalEffectDataSO effectData = resolved != null
                 ? resolved.TryCast<GoalEffectDataSO>()
                 : null;

@@ -721,7 +721,7 @@ namespace BeetleballReplayMod
                     // Colours are remapped so the displayed team always gets the Team1 colour and
                     // the other side Team2; swapping only changes which recorded side counts as
                     // displayed.
-                    TeamType side = changer.teamSide == displayedTeam ? TeamType.Team1 : TeamType.Team2;
+                    TeamType side = changer.teamSide == displayedTeam ? TeamType.Blue : TeamType.Red;
                     if (changer.colourData == null || changer.meshRenderers == null)
                     {
                         continue;
@@ -749,7 +749,7 @@ namespace BeetleballReplayMod
                 {
                     Goal goal = goals[index] != null ? goals[index].TryCast<Goal>() : null;
                     if (goal == null || goal.gameObject == null || !goal.gameObject.scene.IsValid()) continue;
-                    TeamType side = goal.OwnerTeam == displayedTeam ? TeamType.Team1 : TeamType.Team2;
+                    TeamType side = goal.OwnerTeam == displayedTeam ? TeamType.Blue : TeamType.Red;
                     if (goal.colourData == null) continue;
                     Color colour = goal.colourData.GetTeamColour(side);
                     // Net and flag each have their own try, so a failure on one does not stop the
@@ -777,16 +777,16 @@ namespace BeetleballReplayMod
                     {
                         // Only team 2 maps to Team2; any other recorded value, or no local player
                         // state at this time, falls back to Team1.
-                        return state.Team == 2 ? TeamType.Team2 : TeamType.Team1;
+                        return state.Team == 2 ? TeamType.Red : TeamType.Blue;
                     }
                 }
             }
-            return TeamType.Team1;
+            return TeamType.Blue;
         }
 
         private static TeamType OppositeTeam(TeamType team)
         {
-            return team == TeamType.Team2 ? TeamType.Team1 : TeamType.Team2;
+            return team == TeamType.Red ? TeamType.Blue : TeamType.Red;
         }
 
         public TeamType GetDisplayedTeam(TeamType recordedTeam)

@@ -100,7 +100,7 @@ internal sealed partial class ReplayPlayback {
         if (usesSceneObject) root = FindSceneObject(descriptor.ScenePath);
         // LaunchPad props with no usable ScenePath are matched by name against the scene. This
         // lets the live pad be reused instead of cloned.
-        if (root == null && descriptor.Kind == ReplayEntityKind.Prop && descriptor.Name.StartsWith("LaunchPad", StringComparison.OrdinalIgnoreCase)) {
+        if (root == null && descriptor.Kind == ReplayEntityKind.Generic && descriptor.Name.StartsWith("LaunchPad", StringComparison.OrdinalIgnoreCase)) {
             root = FindSceneObjectByName(descriptor.Name);
             usesSceneObject = root != null;
         }
@@ -262,7 +262,7 @@ internal sealed partial class ReplayPlayback {
                     if (spawner != null && spawner.bunnyPrefab != null) return spawner.bunnyPrefab.gameObject;
                 }
             }
-            if (descriptor.Kind == ReplayEntityKind.Prop && (descriptor.RuntimeMeshes.Count > 0 || descriptor.Name.IndexOf("EarthBeetleRamp", StringComparison.OrdinalIgnoreCase) >= 0)) {
+            if (descriptor.Kind == ReplayEntityKind.Generic && (descriptor.RuntimeMeshes.Count > 0 || descriptor.Name.IndexOf("EarthBeetleRamp", StringComparison.OrdinalIgnoreCase) >= 0)) {
                 Il2CppReferenceArray<UnityEngine.Object> ramps = Resources.FindObjectsOfTypeAll(Il2CppType.Of<EarthBeetleRampSegment>());
                 GameObject bestRamp = null;
                 var bestRampScore = int.MaxValue;
@@ -284,7 +284,7 @@ internal sealed partial class ReplayPlayback {
                 }
                 if (bestRamp != null) return bestRamp;
             }
-            if (descriptor.Kind == ReplayEntityKind.Prop && descriptor.Name.IndexOf("SlipperyDecal", StringComparison.OrdinalIgnoreCase) >= 0) {
+            if (descriptor.Kind == ReplayEntityKind.Generic && descriptor.Name.IndexOf("SlipperyDecal", StringComparison.OrdinalIgnoreCase) >= 0) {
                 Il2CppReferenceArray<UnityEngine.Object> decals = Resources.FindObjectsOfTypeAll(Il2CppType.Of<SlipperyDecal>());
                 SlipperyDecal bestDecal = null;
                 var bestDecalScore = int.MaxValue;
@@ -303,7 +303,7 @@ internal sealed partial class ReplayPlayback {
                 }
                 if (bestDecal != null) return FindRecordedPrefabRoot(bestDecal.gameObject) ?? bestDecal.gameObject;
             }
-            if (descriptor.Kind == ReplayEntityKind.Prop && descriptor.Name.IndexOf("Projectile", StringComparison.OrdinalIgnoreCase) >= 0) {
+            if (descriptor.Kind == ReplayEntityKind.Generic && descriptor.Name.IndexOf("Projectile", StringComparison.OrdinalIgnoreCase) >= 0) {
                 Il2CppReferenceArray<UnityEngine.Object> projectiles = Resources.FindObjectsOfTypeAll(Il2CppType.Of<NetworkProjectile>());
                 GameObject bestProjectile = null;
                 var bestProjectileScore = int.MaxValue;
@@ -326,7 +326,7 @@ internal sealed partial class ReplayPlayback {
             }
             // Names containing Atlas are excluded, so Atlas spike props do not resolve to the
             // rhino ball spike.
-            if (descriptor.Kind == ReplayEntityKind.Prop && descriptor.Name.IndexOf("Spike", StringComparison.OrdinalIgnoreCase) >= 0 &&
+            if (descriptor.Kind == ReplayEntityKind.Generic && descriptor.Name.IndexOf("Spike", StringComparison.OrdinalIgnoreCase) >= 0 &&
                 descriptor.Name.IndexOf("Atlas", StringComparison.OrdinalIgnoreCase) < 0) {
                 Il2CppReferenceArray<UnityEngine.Object> spikes = Resources.FindObjectsOfTypeAll(Il2CppType.Of<RhinoBeetleBallSpike>());
                 GameObject bestSpike = null;
@@ -346,7 +346,7 @@ internal sealed partial class ReplayPlayback {
                 }
                 if (bestSpike != null) return bestSpike;
             }
-            if (descriptor.Kind == ReplayEntityKind.Prop && (descriptor.Name.IndexOf("Fungus", StringComparison.OrdinalIgnoreCase) >= 0 ||
+            if (descriptor.Kind == ReplayEntityKind.Generic && (descriptor.Name.IndexOf("Fungus", StringComparison.OrdinalIgnoreCase) >= 0 ||
                 descriptor.Name.IndexOf("Mushroom", StringComparison.OrdinalIgnoreCase) >= 0 || descriptor.Name.IndexOf("LaunchPad", StringComparison.OrdinalIgnoreCase) >= 0)) {
                 Il2CppReferenceArray<UnityEngine.Object> pads = Resources.FindObjectsOfTypeAll(Il2CppType.Of<LaunchPad>());
                 for (var index = 0; index < pads.Count; index++) {
@@ -356,7 +356,7 @@ internal sealed partial class ReplayPlayback {
                     if (pad != null && pad.gameObject != null && !pad.gameObject.scene.IsValid()) return pad.gameObject;
                 }
             }
-            if (descriptor.Kind == ReplayEntityKind.Prop && !IsManagerOnlyDescriptor(descriptor)) {
+            if (descriptor.Kind == ReplayEntityKind.Generic && !IsManagerOnlyDescriptor(descriptor)) {
                 Il2CppReferenceArray<UnityEngine.Object> netObjects = Resources.FindObjectsOfTypeAll(Il2CppType.Of<NetworkObject>());
                 GameObject bestPrefab = null;
                 var bestScore = int.MaxValue;

@@ -217,7 +217,7 @@ namespace BeetleballReplayMod
             if (entity == null || entity.Root == null)
                 return;
             bool shouldCache = entity.Descriptor.Kind == ReplayEntityKind.Ball ||
-                (entity.Descriptor.Kind == ReplayEntityKind.Object &&
+                (entity.Descriptor.Kind == ReplayEntityKind.Generic &&
                  (entity.Descriptor.Name.IndexOf("Fungus", StringComparison.OrdinalIgnoreCase) >= 0 ||
                   entity.Descriptor.Name.IndexOf("Mushroom", StringComparison.OrdinalIgnoreCase) >= 0 ||
                   entity.Descriptor.Name.IndexOf("LaunchPad", StringComparison.OrdinalIgnoreCase) >= 0 ||
@@ -803,7 +803,7 @@ namespace BeetleballReplayMod
         /// </summary>
         private static bool IsManagerOnlyDescriptor(ReplayEntityDescriptor descriptor)
         {
-            if (descriptor == null || descriptor.Kind != ReplayEntityKind.Object)
+            if (descriptor == null || descriptor.Kind != ReplayEntityKind.Generic)
                 return false;
             string name = descriptor.Name ?? string.Empty;
             return name.IndexOf("Manager", StringComparison.OrdinalIgnoreCase) >= 0 ||

@@ -755,7 +755,7 @@ internal sealed partial class ReplayPlayback
         int liveGenerationBeforeEnsure = _liveEntityGeneration;
         for (int index = 0; index < a.Entities.Count; index++)
         {
-            EnsurePlaybackEntity(a.Entities[index].ReplayId, allowRecycling: false);
+            EnsurePlaybackEntity(a.Entities[index].ReplayId, refreshChroma: false);
         }
         if (_liveEntityGeneration != liveGenerationBeforeEnsure)
         {

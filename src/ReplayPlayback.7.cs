@@ -382,7 +382,7 @@ internal sealed partial class ReplayPlayback
             {
                 beetleIds.Add(entity.ReplayId);
             }
-            else if (entity.Kind == ReplayEntityKind.Unknown && entity.Name.IndexOf("SlipperyDecal", StringComparison.OrdinalIgnoreCase) >= 0)
+            else if (entity.Kind == ReplayEntityKind.Generic && entity.Name.IndexOf("SlipperyDecal", StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 slipperyIds.Add(entity.ReplayId);
             }
@@ -520,17 +520,71 @@ internal sealed partial class ReplayPlayback
         return hasLifecycleStart && replayTime - sinceTime >= _inactiveGoldBallSeconds;
     }
 
-    private void ApplyEntity(PlaybackEntity entity, ReplayEntityState a, ReplayEntityState b, ReplayEntityState? previous, ReplayEntityState? next, float alpha, float frameSpan)
+    /// <summary>
+    /// A gold ball (size 5 or more) wobbles its model in the last second before a recorded
+    /// explosion breaks it up: the scale pulses around the captured base scale, growing toward the
+    /// explosion. Once the wobble ends the base scale is restored.
+    /// </summary>
+    private void ApplyGoldBallBreakupWobble(PlaybackEntity entity, DungBall ball, int ballSize)
+    {
+        try
+        {
+            if (entity.BallEffectTransform == null)
+            {
+                entity.BallEffectTransform = ball.ModelRoot != null ? ball.ModelRoot.transform : null;
+                entity.BallEffectBaseScaleCaptured = false;
+            }
+            Transform effect = entity.BallEffectTransform;
+            if (effect == null)
+                return;
+            if (!entity.BallEffectBaseScaleCaptured)
+            {
+                entity.BallEffectBaseScale = effect.localScale;
+                entity.BallEffectBaseScaleCaptured = true;
+            }
+
+            float untilExplosion = float.PositiveInfinity;
+            if (ballSize >= 5 && _ballExplosionTimes.TryGetValue(entity.Descriptor.ReplayId, out List<float>? times))
+            {
+                for (int i = 0; i < times.Count; i++)
+                {
+                    if (times[i] < CurrentTime)
+                        continue;
+                    untilExplosion = times[i] - CurrentTime;
+                    break;
+                }
+            }
+
+            bool wobbling = untilExplosion <= 1f;
+            if (wobbling)
+            {
+                // Up to 8% at the moment of the explosion, pulsing at about 5 Hz.
+                float strength = 1f - untilExplosion;
+                float pulse = Mathf.Sin(CurrentTime * 32f) * 0.08f * strength;
+                effect.localScale = entity.BallEffectBaseScale * (1f + pulse);
+            }
+            else if (entity.BallWasWobbling)
+            {
+                effect.localScale = entity.BallEffectBaseScale;
+            }
+            entity.BallWasWobbling = wobbling;
+        }
+        catch
+        {
+        }
+    }
+
+    private void ApplyEntity(PlaybackEntity entity, ReplayEntityState a, ReplayEntityState b, ReplayEntityState? previous, ReplayEntityState? nextState, float alpha, float frameSpan)
     {
         Transform t = entity.Root.transform;
         // The neighbouring samples feed a curve through a and b. At either end of the recording
         // the endpoint is repeated in place of the missing neighbour.
         Vector3 p0 = previous != null ? previous.Position : a.Position;
-        Vector3 p1 = next != null ? next.Position : b.Position;
+        Vector3 p1 = nextState != null ? nextState.Position : b.Position;
         t.position = InterpolatePosition(p0, a.Position, b.Position, p1, alpha);
         t.rotation = UnityEngine.Quaternion.Slerp(a.Rotation, b.Rotation, alpha);
         Vector3 s0 = previous != null ? previous.Scale : a.Scale;
-        Vector3 s1 = next != null ? next.Scale : b.Scale;
+        Vector3 s1 = nextState != null ? nextState.Scale : b.Scale;
         t.localScale = InterpolatePosition(s0, a.Scale, b.Scale, s1, alpha);
 
         // Cosmetic setup runs once per activation of a beetle and is gated by this flag.
@@ -862,7 +916,7 @@ internal sealed partial class ReplayPlayback
             return;
 
         // The recorded camera keeps its own field of view unless free look is on.
-        if (CameraMode == ReplayCameraMode.RecordedCamera && !_recordedFreeLook)
+        if (CameraMode == ReplayCameraMode.Recorded && !_recordedFreeLook)
             return;
 
         try

@@ -297,6 +297,117 @@ internal sealed partial class ReplayPlayback
         }
     }
 
+    /// <summary>
+    /// Shows the Cyborg thruster on a ball while its attachment bit is set: a copy of the thruster
+    /// visual is parented to the ball, turned along the creator's recorded thruster direction and
+    /// pushed back until its front touches the ball's surface. When the bit clears, the copy is
+    /// destroyed.
+    /// </summary>
+    private void EnsureThrusterAttachmentPresentation(PlaybackEntity entity, DungBallAttachmentsController attachments, ReplayEntityState state)
+    {
+        bool want = (state.AttachmentMask & (1u << (int)DungBallAttachmentsController.AttachmentType.Thruster)) != 0;
+        if (!want)
+        {
+            if (entity.OwnsThrusterFallbackVisual && entity.ThrusterAttachmentVisual != null)
+                UnityEngine.Object.Destroy(entity.ThrusterAttachmentVisual);
+            entity.ThrusterAttachmentVisual = null;
+            entity.ThrusterAttachmentRenderers.Clear();
+            entity.OwnsThrusterFallbackVisual = false;
+            entity.ThrusterAttachmentPrefabPointer = 0;
+            entity.ThrusterCreatorReplayId = -1;
+            entity.ThrusterDirectionValid = false;
+            return;
+        }
+
+        GameObject prefab = ResolveCyborgThrusterVisualPrefab(entity, attachments, state);
+        if (prefab == null)
+            return;
+        // A different prefab (a skin override) replaces the copy made from the previous one.
+        if (entity.ThrusterAttachmentVisual == null || entity.ThrusterAttachmentPrefabPointer != prefab.Pointer)
+        {
+            if (entity.OwnsThrusterFallbackVisual && entity.ThrusterAttachmentVisual != null)
+                UnityEngine.Object.Destroy(entity.ThrusterAttachmentVisual);
+            entity.ThrusterAttachmentVisual = UnityEngine.Object.Instantiate(prefab, entity.Root.transform);
+            entity.ThrusterAttachmentVisual.SetActive(true);
+            entity.OwnsThrusterFallbackVisual = true;
+            entity.ThrusterAttachmentPrefabPointer = prefab.Pointer;
+            entity.ThrusterAttachmentRenderers.Clear();
+            entity.ThrusterAttachmentRenderers.AddRange(entity.ThrusterAttachmentVisual.GetComponentsInChildren<Renderer>(true));
+        }
+
+        // The recorder stores the creator's thruster direction in the ball's effect position; a
+        // zero direction keeps the last valid one.
+        if (state.EffectPosition.sqrMagnitude > 0.000001f)
+        {
+            entity.ThrusterDirection = ((Vector3)state.EffectPosition).normalized;
+            entity.ThrusterDirectionValid = true;
+        }
+        if (!entity.ThrusterDirectionValid)
+            return;
+
+        Transform visual = entity.ThrusterAttachmentVisual.transform;
+        Vector3 center = entity.Root.transform.position;
+        DungBall ball = entity.Root.GetComponent<DungBall>();
+        float radius = ball != null ? Mathf.Max(0f, ball.Radius) : 0.5f;
+        visual.rotation = Quaternion.LookRotation(entity.ThrusterDirection);
+        visual.position = center;
+        float reach = FindRendererSupport(entity.ThrusterAttachmentRenderers, center, entity.ThrusterDirection);
+        visual.position = center - entity.ThrusterDirection * (radius + reach);
+    }
+
+    /// <summary>
+    /// Shows the spiky attachment on a ball while its bit is set: a copy of the attachment's visual
+    /// is parented to the ball and sized to the ball's diameter whenever the size changes. When the
+    /// bit clears, the copy is destroyed.
+    /// </summary>
+    private void EnsureSpikyAttachmentPresentation(PlaybackEntity entity, DungBallAttachmentsController attachments, ReplayEntityState state)
+    {
+        bool want = (state.AttachmentMask & (1u << (int)DungBallAttachmentsController.AttachmentType.Spiky)) != 0;
+        GameObject prefab = null;
+        if (want)
+        {
+            try
+            {
+                DungBallAttachmentSO spiky = attachments.attachmentsDictionary[DungBallAttachmentsController.AttachmentType.Spiky];
+                prefab = spiky != null ? spiky.attachmentVisualPrefab : null;
+            }
+            catch
+            {
+            }
+        }
+
+        if (prefab == null)
+        {
+            if (entity.OwnsSpikyFallbackVisual && entity.SpikyAttachmentVisual != null)
+                UnityEngine.Object.Destroy(entity.SpikyAttachmentVisual);
+            entity.SpikyAttachmentVisual = null;
+            entity.OwnsSpikyFallbackVisual = false;
+            entity.LastSpikyVisualPointer = 0;
+            entity.LastSpikyBallSize = int.MinValue;
+            return;
+        }
+
+        if (entity.SpikyAttachmentVisual == null || entity.LastSpikyVisualPointer != prefab.Pointer)
+        {
+            if (entity.OwnsSpikyFallbackVisual && entity.SpikyAttachmentVisual != null)
+                UnityEngine.Object.Destroy(entity.SpikyAttachmentVisual);
+            entity.SpikyAttachmentVisual = UnityEngine.Object.Instantiate(prefab, entity.Root.transform);
+            entity.SpikyAttachmentVisual.SetActive(true);
+            entity.SpikyAttachmentVisual.transform.localPosition = Vector3.zero;
+            entity.OwnsSpikyFallbackVisual = true;
+            entity.LastSpikyVisualPointer = prefab.Pointer;
+            entity.LastSpikyBallSize = int.MinValue;
+        }
+
+        if (state.BallSize == entity.LastSpikyBallSize)
+            return;
+        DungBall ball = entity.Root.GetComponent<DungBall>();
+        float diameter = ball != null ? Mathf.Max(0.01f, ball.Radius * 2f) : 1f;
+        float parentScale = Mathf.Max(0.0001f, entity.Root.transform.lossyScale.x);
+        entity.SpikyAttachmentVisual.transform.localScale = Vector3.one * (diameter / parentScale);
+        entity.LastSpikyBallSize = state.BallSize;
+    }
+
     private GameObject ResolveCyborgThrusterVisualPrefab(
         PlaybackEntity ballEntity,
         DungBallAttachmentsController replayController,
@@ -344,7 +455,7 @@ internal sealed partial class ReplayPlayback
             try
             {
                 NetworkPrefabSpawner spawner = NetworkPrefabSpawner.Instance;
-                DungBall ballPrefab = spawner != null ? spawner.DungBallPrefab : null;
+                DungBall ballPrefab = spawner != null ? spawner.dungBallPrefab : null;
                 DungBallAttachmentsController prefabAttachments = ballPrefab != null
                     ? ballPrefab.GetComponent<DungBallAttachmentsController>()
                     : null;

@@ -2615,7 +2615,7 @@ namespace BeetleballReplayMod
             {
                 if (charging.CanUseAbility)
                 {
-                    state.ExtendedFlags |= ballAbility ? ReplayExtendedFlags.BallAbilityActive : ReplayExtendedFlags.NormalAbilityActive;
+                    state.ExtendedFlags |= ballAbility ? ReplayExtendedFlags.BallAbilityUsable : ReplayExtendedFlags.NormalAbilityUsable;
                 }
             }
             catch
@@ -2625,7 +2625,7 @@ namespace BeetleballReplayMod
             {
                 if (charging.IsTooCloseToEnemyGoal() || charging.IsTooCloseToAllyGoal())
                 {
-                    state.ExtendedFlags |= ballAbility ? ReplayExtendedFlags.BallAbilityTooCloseToGoal : ReplayExtendedFlags.NormalAbilityTooCloseToGoal;
+                    state.ExtendedFlags |= ballAbility ? ReplayExtendedFlags.BallAbilityGoalBlocked : ReplayExtendedFlags.NormalAbilityGoalBlocked;
                 }
             }
             catch

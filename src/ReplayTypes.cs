@@ -30,6 +30,8 @@ namespace BeetleballReplayMod
 
         public static ReplayVector3 operator -(ReplayVector3 left, ReplayVector3 right)
             => new ReplayVector3(left.x - right.x, left.y - right.y, left.z - right.z);
+        public static ReplayVector3 operator /(ReplayVector3 value, float divisor)
+            => new ReplayVector3(value.x / divisor, value.y / divisor, value.z / divisor);
 
         public static implicit operator ReplayVector3(Vector3 value) => new ReplayVector3(value.x, value.y, value.z);
         public static implicit operator Vector3(ReplayVector3 value) => new Vector3(value.x, value.y, value.z);

@@ -5,8 +5,8 @@ namespace Unity.Netcode
 {
     public partial class NetworkObject
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public void InvokeBehaviourNetworkSpawn() { }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void InvokeBehaviourNetworkDespawn() { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void InvokeBehaviourNetworkSpawn() { SpawnBehaviours(); }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void InvokeBehaviourNetworkDespawn() { DespawnBehaviours(); }
     }
 }
 namespace Unity.Cinemachine

@@ -4,5 +4,4 @@ namespace UnityEngine.SceneManagement
     public partial struct Scene { }
     public static partial class SceneManager { }
     public static partial class SceneUtility { }
-    public enum LoadSceneMode { }
 }

@@ -7,8 +7,6 @@ namespace UnityEngine
     public static partial class Time { }
     public static partial class Input { }
     public static partial class Random { }
-    public enum KeyCode { }
-    public enum HideFlags { }
     public partial class Object : Il2CppSystem.Object { }
     public partial class GameObject : Object { }
     public partial class Component : Object { }
@@ -17,6 +15,4 @@ namespace UnityEngine
     public partial class MonoBehaviour : Behaviour { }
     public partial class ScriptableObject : Object { }
     public static partial class RenderSettings { }
-    public enum FindObjectsSortMode { }
-    public enum FindObjectsInactive { }
 }

@@ -1,9 +1,6 @@
 // Stand-in skeleton (not the real library): the type declarations of namespace Il2Cpp; their members live in the partial files of stubs/.
 namespace Il2Cpp
 {
-    public enum TeamType { }
-    public enum ModifierType { }
-    public enum BeetleType { }
     public partial class GoalScoredData { }
     public partial class NetworkActor : Unity.Netcode.NetworkBehaviour { }
     public partial class BeetleActor : NetworkActor { }
@@ -12,17 +9,11 @@ namespace Il2Cpp
     public static partial class GameEvents { }
     public partial class MatchStateController : Unity.Netcode.NetworkBehaviour { }
     public partial class MatchDataManager : UnityEngine.MonoBehaviour { }
-    public partial class DungBallAttachmentsController : Unity.Netcode.NetworkBehaviour
-    {
-        public enum AttachmentType { }
-    }
+    public partial class DungBallAttachmentsController : Unity.Netcode.NetworkBehaviour { }
     public partial class ExitMatchHelper : UnityEngine.MonoBehaviour { }
     public partial class NetworkProjectile : Unity.Netcode.NetworkBehaviour { }
     public partial class BeetleClass : Unity.Netcode.NetworkBehaviour { }
-    public partial class BeetleClass_Longhorn : BeetleClass
-    {
-        public partial class AntennaeData { }
-    }
+    public partial class BeetleClass_Longhorn : BeetleClass { }
     public partial class BeetleClass_EarthBoring : BeetleClass { }
     public partial class BeetleClass_LongNosedWeevil : BeetleClass { }
     public partial class LonghornHorn : Unity.Netcode.NetworkBehaviour { }
@@ -54,18 +45,12 @@ namespace Il2Cpp
     public partial class DungBallAttachmentSO : UnityEngine.ScriptableObject { }
     public partial class DungBallAttachmentSO_Thruster : DungBallAttachmentSO { }
     public partial class EarthBeetleRampSegment : UnityEngine.MonoBehaviour { }
-    public partial class PlayerMatchStatsManager : Unity.Netcode.NetworkBehaviour
-    {
-        public partial class StatProfile { }
-    }
+    public partial class PlayerMatchStatsManager : Unity.Netcode.NetworkBehaviour { }
     public partial class EarthBeetleDecal : UnityEngine.MonoBehaviour { }
     public partial class BunnySpawner : Unity.Netcode.NetworkBehaviour { }
     public partial class BunnyPathJumper : Unity.Netcode.NetworkBehaviour { }
     public partial class NetworkProjectile_AtlasHorn : NetworkProjectile { }
-    public partial class LobbyPlayerDataManager : Unity.Netcode.NetworkBehaviour
-    {
-        public partial class Player { }
-    }
+    public partial class LobbyPlayerDataManager : Unity.Netcode.NetworkBehaviour { }
     public partial class GoliathWall : Unity.Netcode.NetworkBehaviour { }
     public partial class FungusBeetleMushroom : Unity.Netcode.NetworkBehaviour { }
     public static partial class SavedSettings { }

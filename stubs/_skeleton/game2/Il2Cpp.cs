@@ -1,8 +1,6 @@
 // Stand-in skeleton (not the real library): the type declarations of namespace Il2Cpp; their members live in the partial files of stubs/.
 namespace Il2Cpp
 {
-    public enum CosmeticType { }
-    public enum EffectType { }
     public partial class NetworkEffectSpawner : Unity.Netcode.NetworkBehaviour
     {
         public partial struct EffectSpawnData { }
@@ -17,7 +15,6 @@ namespace Il2Cpp
     }
     public partial class NetworkEffectSO : UnityEngine.ScriptableObject { }
     public partial class CosmeticDataSO : UnityEngine.ScriptableObject { }
-    public partial class GoalEffectDataSO : UnityEngine.ScriptableObject { }
     public partial class PauseMenu : UnityEngine.MonoBehaviour { }
     public partial class PlayerCamera : UnityEngine.MonoBehaviour { }
     public partial class PlayerNametagsController : UnityEngine.MonoBehaviour { }
@@ -39,6 +36,5 @@ namespace Il2Cpp
     public partial class BeetleSpeakingVisualsController : UnityEngine.MonoBehaviour { }
     public partial class BeetleSkinDataSO : CosmeticDataSO { }
     public partial class BeetleHatController : UnityEngine.MonoBehaviour { }
-    public partial class NetworkedBeetleWingTrailsController : Unity.Netcode.NetworkBehaviour { }
     public partial class BeetleActorEffectsDataSO : UnityEngine.ScriptableObject { }
 }

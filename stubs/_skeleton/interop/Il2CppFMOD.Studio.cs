@@ -2,6 +2,4 @@
 namespace Il2CppFMOD.Studio
 {
     public partial struct EventInstance { }
-    public enum PLAYBACK_STATE { }
-    public enum STOP_MODE { }
 }

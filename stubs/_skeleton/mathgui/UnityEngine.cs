@@ -18,11 +18,6 @@ namespace UnityEngine
     public static partial class GUI { }
     public static partial class GUILayout { }
     public static partial class GUIUtility { }
-    public enum CursorLockMode { }
-    public enum FontStyle { }
-    public enum TextAnchor { }
-    public enum TextureFormat { }
-    public enum EventType { }
     public partial class Texture : Object { }
     public partial class Texture2D : Texture { }
     public partial class Font : Object { }

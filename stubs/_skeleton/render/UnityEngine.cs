@@ -3,7 +3,6 @@ namespace UnityEngine
 {
     public partial struct RaycastHit { }
     public static partial class Physics { }
-    public enum CameraClearFlags { }
     public partial class RectTransform : Transform { }
     public partial class Camera : Behaviour { }
     public partial class Light : Behaviour { }
@@ -24,13 +23,6 @@ namespace UnityEngine
     public partial class Shader : Object { }
     public partial class Mesh : Object { }
     public partial class Terrain : Behaviour { }
-    public enum QueryTriggerInteraction { }
-    public enum ParticleSystemStopBehavior { }
-    public enum RigidbodyInterpolation { }
-    public enum AnimatorCullingMode { }
-    public enum RenderMode { }
-    public enum PrimitiveType { }
-    public enum AnimatorControllerParameterType { }
     public partial struct AnimatorStateInfo { }
     public partial struct AnimatorTransitionInfo { }
     public partial class AnimatorControllerParameter { }

@@ -1,1 +1,0 @@
-namespace BeetleballReplayMod { internal partial class ReplayNativeUI { } internal partial class ReplayBrowserUI { } }

@@ -1,0 +1,187 @@
+// Stand-in for Unity Netcode (not the real networking library): the manager with its roles and prefab list,
+// network objects that get an id when spawned and tell their behaviours, network variables and lists.
+// No transport: everything runs on the one local host.
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace Unity.Netcode
+{
+    public partial class NetworkManager
+    {
+        public static NetworkManager Singleton { get; set; }
+
+        public NetworkConfig NetworkConfig = new NetworkConfig();
+        public bool IsServer { get; set; }
+        public bool IsClient { get; set; }
+        public bool IsHost { get; set; }
+        public bool IsListening { get; set; }
+        public ulong LocalClientId { get; set; }
+
+        private ulong _nextNetworkObjectId = 1;
+
+        internal ulong TakeNetworkObjectId() => _nextNetworkObjectId++;
+
+        private void Awake()
+        {
+            if (Singleton == null) Singleton = this;
+        }
+
+        private void OnDestroy()
+        {
+            if (ReferenceEquals(Singleton, this)) Singleton = null;
+        }
+
+        public bool StartHost()
+        {
+            IsServer = IsClient = IsHost = IsListening = true;
+            LocalClientId = 0;
+            return true;
+        }
+
+        public void Shutdown(bool discardMessageQueue = false)
+        {
+            IsServer = IsClient = IsHost = IsListening = false;
+        }
+    }
+
+    public partial class NetworkConfig
+    {
+        public NetworkPrefabs Prefabs = new NetworkPrefabs();
+    }
+
+    public partial class NetworkPrefabs
+    {
+        public Il2CppSystem.Collections.Generic.List<NetworkPrefab> m_Prefabs = new Il2CppSystem.Collections.Generic.List<NetworkPrefab>();
+    }
+
+    public partial class NetworkPrefab
+    {
+        public GameObject Prefab;
+        public GameObject OverridingTargetPrefab;
+
+        public uint SourcePrefabGlobalObjectIdHash => HashOf(Prefab);
+        public uint TargetPrefabGlobalObjectIdHash => HashOf(OverridingTargetPrefab != null ? OverridingTargetPrefab : Prefab);
+
+        private static uint HashOf(GameObject prefab)
+        {
+            NetworkObject networkObject = prefab != null ? prefab.GetComponent<NetworkObject>() : null;
+            return networkObject != null ? networkObject.GlobalObjectIdHash : 0u;
+        }
+    }
+
+    public partial class NetworkObject
+    {
+        public uint GlobalObjectIdHash;
+        public uint PrefabGlobalObjectIdHash { get; set; }
+        public ulong NetworkObjectId { get; set; }
+        public ulong OwnerClientId { get; set; }
+        public bool IsSpawned { get; set; }
+        public bool IsPlayerObject { get; set; }
+        public NetworkManager NetworkManagerOwner { get; set; }
+
+        public NetworkManager NetworkManager => NetworkManagerOwner != null ? NetworkManagerOwner : NetworkManager.Singleton;
+        public bool IsOwner => NetworkManager != null && OwnerClientId == NetworkManager.LocalClientId;
+
+        public void Spawn(bool destroyWithScene = false) => SpawnWithOwnership(NetworkManager != null ? NetworkManager.LocalClientId : 0UL);
+
+        public void SpawnWithOwnership(ulong clientId)
+        {
+            if (IsSpawned) return;
+            NetworkManagerOwner = NetworkManager;
+            NetworkObjectId = NetworkManagerOwner != null ? NetworkManagerOwner.TakeNetworkObjectId() : 0UL;
+            OwnerClientId = clientId;
+            IsSpawned = true;
+            InvokeBehaviourNetworkSpawn();
+        }
+
+        public void Despawn(bool destroy = true)
+        {
+            if (!IsSpawned) return;
+            InvokeBehaviourNetworkDespawn();
+            IsSpawned = false;
+            if (destroy) Destroy(gameObject);
+        }
+
+        private NetworkBehaviour[] ChildBehaviours() => gameObject.GetComponentsInChildren<NetworkBehaviour>(true);
+
+        private void SpawnBehaviours()
+        {
+            NetworkManager manager = NetworkManager;
+            foreach (NetworkBehaviour behaviour in ChildBehaviours())
+            {
+                if (behaviour.GetComponentInParent<NetworkObject>(true) != this) continue;
+                behaviour.m_NetworkObject = this;
+                behaviour.m_NetworkManager = manager;
+                behaviour.IsSpawned = true;
+                behaviour.OwnerClientId = OwnerClientId;
+                behaviour.IsOwner = IsOwner;
+                behaviour.IsLocalPlayer = IsPlayerObject && IsOwner;
+                behaviour.OnNetworkSpawn();
+            }
+        }
+
+        private void DespawnBehaviours()
+        {
+            foreach (NetworkBehaviour behaviour in ChildBehaviours())
+            {
+                if (behaviour.m_NetworkObject != this) continue;
+                behaviour.OnNetworkDespawn();
+                behaviour.IsSpawned = false;
+            }
+        }
+    }
+
+    public partial class NetworkBehaviour
+    {
+        public NetworkObject m_NetworkObject;
+        public NetworkManager m_NetworkManager;
+
+        public bool IsSpawned { get; set; }
+        public bool IsOwner { get; set; }
+        public bool IsLocalPlayer { get; set; }
+        public ulong OwnerClientId { get; set; }
+
+        public NetworkObject NetworkObject => m_NetworkObject != null ? m_NetworkObject : GetComponentInParent<NetworkObject>(true);
+        public NetworkManager NetworkManager => m_NetworkManager != null ? m_NetworkManager : NetworkManager.Singleton;
+        public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
+        public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
+        public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
+        public ulong NetworkObjectId => NetworkObject != null ? NetworkObject.NetworkObjectId : 0UL;
+
+        public virtual void OnNetworkSpawn() { }
+        public virtual void OnNetworkDespawn() { }
+    }
+
+    public partial class NetworkVariable<T>
+    {
+        public T m_InternalValue;
+
+        public NetworkVariable(T value = default) { m_InternalValue = value; }
+
+        public T Value
+        {
+            get => m_InternalValue;
+            set => m_InternalValue = value;
+        }
+    }
+
+    public partial class NetworkList<T> : IEnumerable<T>
+    {
+        private readonly List<T> _items = new List<T>();
+
+        public int Count => _items.Count;
+
+        public T this[int index]
+        {
+            get => _items[index];
+            set => _items[index] = value;
+        }
+
+        public void Add(T item) => _items.Add(item);
+        public void Clear() => _items.Clear();
+
+        public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
+    }
+}

@@ -1,0 +1,18 @@
+// Stand-in for UnityEngine's Screen and Cursor (not the real engine): the screen size (1920x1080 unless the host sets
+// another) and the cursor's visibility and lock state, kept in fields.
+namespace UnityEngine
+{
+    public enum CursorLockMode { None = 0, Locked = 1, Confined = 2 }
+
+    public static partial class Screen
+    {
+        public static int width { get; set; } = 1920;
+        public static int height { get; set; } = 1080;
+    }
+
+    public static partial class Cursor
+    {
+        public static bool visible { get; set; } = true;
+        public static CursorLockMode lockState { get; set; } = CursorLockMode.None;
+    }
+}
