@@ -23,7 +23,6 @@ namespace Il2CppFMODUnity
 
         public static void PlayOneShot(GUID guid, Vector3 position = default) => PlayOneShot(CreateInstance(guid), position);
         public static void PlayOneShot(string path, Vector3 position = default) => PlayOneShot(CreateInstance(path), position);
-        public static void PlayOneShot(EventReference eventReference, Vector3 position = default) => PlayOneShot(CreateInstance(eventReference), position);
 
         private static void PlayOneShot(EventInstance instance, Vector3 position)
         {

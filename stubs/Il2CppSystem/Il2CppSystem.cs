@@ -10,8 +10,6 @@ namespace Il2CppSystem
         public Type(System.Type systemType) { SystemType = systemType; }
 
         public System.Type SystemType { get; }
-        public string Name => SystemType.Name;
-        public string FullName => SystemType.FullName;
 
         public override string ToString() => SystemType.ToString();
     }
@@ -46,10 +44,6 @@ namespace Il2CppSystem.Collections.Generic
         }
 
         public void Add(T item) => _items.Add(item);
-        public bool Remove(T item) => _items.Remove(item);
-        public void RemoveAt(int index) => _items.RemoveAt(index);
-        public void Clear() => _items.Clear();
-        public bool Contains(T item) => _items.Contains(item);
 
         public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();

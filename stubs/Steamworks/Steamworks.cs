@@ -18,7 +18,6 @@ namespace Il2CppSteamworks
     {
         public static SteamId SteamId { get; set; }
         public static string Name { get; set; }
-        public static bool IsValid { get; set; }
     }
 
     public partial struct Friend

@@ -1,6 +1,7 @@
 // Stand-in for Unity Netcode (not the real networking library): the manager with its roles and prefab list,
 // network objects that get an id when spawned and tell their behaviours, network variables and lists.
 // No transport: everything runs on the one local host.
+using System;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
@@ -74,11 +75,12 @@ namespace Unity.Netcode
     {
         public uint GlobalObjectIdHash;
         public uint PrefabGlobalObjectIdHash { get; set; }
-        public ulong NetworkObjectId { get; set; }
-        public ulong OwnerClientId { get; set; }
-        public bool IsSpawned { get; set; }
-        public bool IsPlayerObject { get; set; }
-        public NetworkManager NetworkManagerOwner { get; set; }
+        // Runtime state, not serialized: a copy made by Instantiate starts unspawned where the engine honours that.
+        [field: NonSerialized] public ulong NetworkObjectId { get; set; }
+        [field: NonSerialized] public ulong OwnerClientId { get; set; }
+        [field: NonSerialized] public bool IsSpawned { get; set; }
+        [field: NonSerialized] public bool IsPlayerObject { get; set; }
+        [field: NonSerialized] public NetworkManager NetworkManagerOwner { get; set; }
 
         public NetworkManager NetworkManager => NetworkManagerOwner != null ? NetworkManagerOwner : NetworkManager.Singleton;
         public bool IsOwner => NetworkManager != null && OwnerClientId == NetworkManager.LocalClientId;
@@ -134,13 +136,13 @@ namespace Unity.Netcode
 
     public partial class NetworkBehaviour
     {
-        public NetworkObject m_NetworkObject;
-        public NetworkManager m_NetworkManager;
+        [NonSerialized] public NetworkObject m_NetworkObject;
+        [NonSerialized] public NetworkManager m_NetworkManager;
 
-        public bool IsSpawned { get; set; }
-        public bool IsOwner { get; set; }
-        public bool IsLocalPlayer { get; set; }
-        public ulong OwnerClientId { get; set; }
+        [field: NonSerialized] public bool IsSpawned { get; set; }
+        [field: NonSerialized] public bool IsOwner { get; set; }
+        [field: NonSerialized] public bool IsLocalPlayer { get; set; }
+        [field: NonSerialized] public ulong OwnerClientId { get; set; }
 
         public NetworkObject NetworkObject => m_NetworkObject != null ? m_NetworkObject : GetComponentInParent<NetworkObject>(true);
         public NetworkManager NetworkManager => m_NetworkManager != null ? m_NetworkManager : NetworkManager.Singleton;
@@ -179,7 +181,6 @@ namespace Unity.Netcode
         }
 
         public void Add(T item) => _items.Add(item);
-        public void Clear() => _items.Clear();
 
         public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();

@@ -1,0 +1,196 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using HarmonyLib;
+using Il2Cpp;
+using MelonLoader;
+using MelonLoader.Utils;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace Example
+{
+    // MelonLoader's part: finds the mod through its [assembly: MelonInfo], creates it, applies its
+    // Harmony patches and calls its callbacks every frame; the commands drive input and the game.
+    public sealed class GameHost
+    {
+        private readonly string _userData;
+        private readonly GamePart _game = new();
+        private bool _startupSceneUnloaded;
+
+        public GameHost(string userData)
+        {
+            _userData = userData;
+        }
+
+        public MelonMod Mod { get; private set; }
+
+        public void Start()
+        {
+            Directory.CreateDirectory(_userData);
+            EngineHost.Reset();
+            MelonEnvironment.UserDataDirectory = _userData;
+            EngineHost.SetBuildScenes(GamePart.Scenes);
+            EngineHost.SceneContentLoading += _game.BuildScene;
+            SceneManager.sceneLoaded += (scene, mode) => Mod.OnSceneWasLoaded(scene.buildIndex, scene.name);
+            SceneManager.sceneUnloaded += scene =>
+            {
+                // The untitled scene the engine starts in is not one of the game's.
+                if (_startupSceneUnloaded) Mod.OnSceneWasUnloaded(scene.buildIndex, scene.name);
+                _startupSceneUnloaded = true;
+            };
+            _game.CreateAssets();
+
+            Assembly assembly = FindMelonAssembly();
+            MelonInfoAttribute info = assembly.GetCustomAttribute<MelonInfoAttribute>();
+            Mod = (MelonMod)Activator.CreateInstance(info.SystemType);
+            new Harmony(info.Name).PatchAll(assembly);
+            Mod.OnInitializeMelon();
+            SceneManager.LoadScene("MainMenu");
+            Frames(1);
+        }
+
+        private static Assembly FindMelonAssembly()
+        {
+            foreach (string file in Directory.GetFiles(AppContext.BaseDirectory, "*.dll"))
+            {
+                try
+                {
+                    Assembly assembly = Assembly.Load(AssemblyName.GetAssemblyName(file));
+                    if (assembly.GetCustomAttribute<MelonInfoAttribute>() != null) return assembly;
+                }
+                catch (BadImageFormatException)
+                {
+                }
+            }
+            throw new InvalidOperationException("No mod with [assembly: MelonInfo] beside the host.");
+        }
+
+        public void Frame()
+        {
+            Frame(() => { });
+        }
+
+        // One frame at a fixed 1/60 s; input is applied after the engine moves last frame's states on.
+        private void Frame(Action input)
+        {
+            EngineHost.BeginFrame();
+            input();
+            EngineHost.RunFixedUpdate();
+            EngineHost.RunUpdate();
+            Mod.OnUpdate();
+            EngineHost.RunLateUpdate();
+            Mod.OnLateUpdate();
+            GUIHost.RunOnGUI(Mod.OnGUI);
+            EngineHost.EndFrame();
+        }
+
+        public void Frames(int count)
+        {
+            for (int i = 0; i < count; i++) Frame();
+        }
+
+        public void Key(KeyCode key) => Frame(() => EngineHost.TapKey(key));
+
+        public void Hold(KeyCode key, float seconds)
+        {
+            Frame(() => EngineHost.PressKey(key));
+            Frames(Math.Max(0, (int)Math.Round(seconds * 60f) - 1));
+            Frame(() => EngineHost.ReleaseKey(key));
+        }
+
+        public void Text(string text) => Frame(() => EngineHost.TypeText(text));
+
+        // GUI points have their origin top-left; the mouse position has it bottom-left.
+        private static Vector2 ToScreen(float x, float y) => new(x, UnityEngine.Screen.height - y);
+
+        public void Click(float x, float y)
+        {
+            Frame(() =>
+            {
+                EngineHost.SetMousePosition(ToScreen(x, y));
+                EngineHost.SetMouseButton(0, true);
+            });
+            Frame(() => EngineHost.SetMouseButton(0, false));
+        }
+
+        public void Drag(float x1, float y1, float x2, float y2)
+        {
+            Frame(() =>
+            {
+                EngineHost.SetMousePosition(ToScreen(x1, y1));
+                EngineHost.SetMouseButton(0, true);
+            });
+            Frame(() => EngineHost.SetMousePosition(ToScreen(x2, y2)));
+            Frame(() => EngineHost.SetMouseButton(0, false));
+        }
+
+        public void Match(string map, float seconds)
+        {
+            if (SceneManager.GetActiveScene().name != map)
+            {
+                SceneManager.LoadScene(map);
+                Frame();
+            }
+            _game.StartMatch(seconds);
+        }
+
+        // "Exit to main menu" in the game's pause menu.
+        public void Exit()
+        {
+            ExitMatchHelper helper = UnityEngine.Object.FindObjectOfType<ExitMatchHelper>();
+            if (helper == null) throw new ArgumentException("no exit in this scene");
+            helper.ExitToMainMenu();
+            Frame();
+        }
+
+        public string Screen()
+        {
+            var text = new StringBuilder();
+            text.AppendLine("scene: " + SceneManager.GetActiveScene().name);
+            foreach (GUIDrawRecord drawn in GUIHost.Drawn)
+                text.AppendLine("  " + drawn.Kind + " \"" + drawn.Text + "\" at " + Format(drawn.Rect));
+            Camera camera = Camera.main;
+            if (camera != null) text.AppendLine("camera: " + Format(camera.transform.position));
+            foreach (var beetle in UnityEngine.Object.FindObjectsOfType<BeetleActor>())
+                text.AppendLine("beetle " + beetle.name + ": " + Format(beetle.transform.position));
+            foreach (var ball in UnityEngine.Object.FindObjectsOfType<DungBall>())
+                text.AppendLine("ball " + ball.name + ": " + Format(ball.transform.position));
+            return text.ToString();
+        }
+
+        private static string Format(Rect r) => string.Format(CultureInfo.InvariantCulture, "({0:0},{1:0},{2:0},{3:0})", r.x, r.y, r.width, r.height);
+        private static string Format(Vector3 v) => string.Format(CultureInfo.InvariantCulture, "({0:0.00}, {1:0.00}, {2:0.00})", v.x, v.y, v.z);
+
+        public void Quit() => Mod.OnApplicationQuit();
+
+        // Runs one command line; false after quit.
+        public bool Execute(string line)
+        {
+            string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length == 0) return true;
+            float Number(int index) => index < words.Length && float.TryParse(words[index], NumberStyles.Float, CultureInfo.InvariantCulture, out float value)
+                ? value : throw new ArgumentException("'" + words[0] + "' needs a number as word " + index);
+            KeyCode Key(int index) => index < words.Length && Enum.TryParse(words[index], true, out KeyCode key)
+                ? key : throw new ArgumentException("'" + words[0] + "' needs a KeyCode name");
+            switch (words[0])
+            {
+                case "frames": Frames((int)Number(1)); break;
+                case "key": this.Key(Key(1)); break;
+                case "hold": Hold(Key(1), Number(2)); break;
+                case "text": Text(line.Substring(line.IndexOf("text", StringComparison.Ordinal) + 5)); break;
+                case "click": Click(Number(1), Number(2)); break;
+                case "drag": Drag(Number(1), Number(2), Number(3), Number(4)); break;
+                case "match": Match(words.Length > 1 ? words[1] : throw new ArgumentException("'match' needs a map"), Number(2)); break;
+                case "exit": Exit(); break;
+                case "screen": Console.Write(Screen()); break;
+                case "quit": Quit(); return false;
+                default: throw new ArgumentException("unknown command '" + words[0] + "'");
+            }
+            return true;
+        }
+    }
+}

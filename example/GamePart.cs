@@ -1,0 +1,185 @@
+using System.Collections.Generic;
+using Il2Cpp;
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+
+namespace Example
+{
+    // The game's part: its assets at start, plain content for each scene it loads, and a match that
+    // plays out over the frames after the `match` command.
+    public sealed class GamePart
+    {
+        public static readonly string[] Scenes = { "MainMenu", "Map_Test", "Map_Arena" };
+
+        public void CreateAssets()
+        {
+            var classes = new BeetleClassesSO();
+            classes.BeetleClasses = new Il2CppReferenceArray<BeetleActor>(new[]
+            {
+                CreateBeetlePrefab("StagBeetle", BeetleType.Stag),
+                CreateBeetlePrefab("CyborgBeetle", BeetleType.Cyborg),
+            });
+
+            GameObject ball = EngineHost.CreateAsset("DungBall");
+            ball.AddComponent<NetworkObject>();
+            DungBall dungBall = ball.AddComponent<DungBall>();
+            dungBall.Data = new DungBallDataSO { MaxSize = 10, ScoreableSize = 5 };
+            dungBall.ModelRoot = Child(ball, "Model");
+            dungBall.MeshRenderer = dungBall.ModelRoot.AddComponent<MeshRenderer>();
+
+            GameObject spectator = EngineHost.CreateAsset("Spectator");
+            spectator.AddComponent<NetworkObject>();
+            spectator.AddComponent<Rigidbody>();
+            SpectatorActor spectatorActor = spectator.AddComponent<SpectatorActor>();
+            spectatorActor.RB = spectator.GetComponent<Rigidbody>();
+
+            var services = new GameObject("GameServices");
+            Object.DontDestroyOnLoad(services);
+            NetworkManager.Singleton = services.AddComponent<NetworkManager>();
+            NetworkPrefabSpawner spawner = services.AddComponent<NetworkPrefabSpawner>();
+            spawner.dungBallPrefab = dungBall;
+            spawner.spectatorPrefab = spectatorActor;
+        }
+
+        private static BeetleActor CreateBeetlePrefab(string name, BeetleType type)
+        {
+            GameObject beetle = EngineHost.CreateAsset(name);
+            beetle.AddComponent<NetworkObject>();
+            BeetleActor actor = beetle.AddComponent<BeetleActor>();
+            actor.ClassData = new BeetleClassDataSO { BeetleType = type };
+            Child(beetle, "Model").AddComponent<MeshRenderer>();
+            return actor;
+        }
+
+        private static GameObject Child(GameObject parent, string name, Vector3 localPosition = default)
+        {
+            var child = new GameObject(name);
+            child.transform.SetParent(parent.transform, false);
+            child.transform.localPosition = localPosition;
+            return child;
+        }
+
+        public void BuildScene(Scene scene)
+        {
+            var cameraRoot = new GameObject("PlayerCamera");
+            GameObject cameraObject = Child(cameraRoot, "Main Camera", new Vector3(0f, 8f, -18f));
+            cameraObject.tag = "MainCamera";
+            Camera camera = cameraObject.AddComponent<Camera>();
+            if (scene.name == "MainMenu") return;
+
+            cameraRoot.AddComponent<PlayerCamera>().Cam = camera;
+            var map = new GameObject("Map");
+            map.AddComponent<MapInitializer>();
+            GameObject floor = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            floor.transform.SetParent(map.transform, false);
+            floor.transform.localScale = new Vector3(40f, 1f, 60f);
+            floor.transform.localPosition = new Vector3(0f, -0.5f, 0f);
+            CreateGoal(map, TeamType.Blue, new Vector3(0f, 0f, -25f));
+            CreateGoal(map, TeamType.Red, new Vector3(0f, 0f, 25f));
+
+            var pause = new GameObject("PauseMenu");
+            pause.AddComponent<PauseMenu>().panelRoot = Child(pause, "Panel");
+            pause.GetComponent<PauseMenu>().panelRoot.SetActive(false);
+            pause.AddComponent<ExitMatchHelper>();
+
+            var match = new GameObject("MatchState");
+            match.AddComponent<MatchStateController>();
+            match.AddComponent<MatchDataManager>();
+            match.AddComponent<PlayerMatchStatsManager>();
+            match.AddComponent<LobbyPlayerDataManager>();
+
+            var hud = new GameObject("PlayerHUD");
+            PlayerHUD playerHud = hud.AddComponent<PlayerHUD>();
+            playerHud.blueScoreText = Child(hud, "BlueScore").AddComponent<Text>();
+            playerHud.redScoreText = Child(hud, "RedScore").AddComponent<Text>();
+            playerHud.timerText = Child(hud, "Timer").AddComponent<Text>();
+            new GameObject("Nametags").AddComponent<PlayerNametagsController>().cam = camera;
+        }
+
+        private static void CreateGoal(GameObject map, TeamType team, Vector3 position)
+        {
+            GameObject goalObject = Child(map, team + "Goal", position);
+            Goal goal = goalObject.AddComponent<Goal>();
+            goal.OwnerTeam = team;
+            goal.net = goalObject.AddComponent<MeshRenderer>();
+            goal.effect = Child(goalObject, "GoalEffect").AddComponent<GoalEffectObject>();
+            BoxCollider trigger = goalObject.AddComponent<BoxCollider>();
+            trigger.isTrigger = true;
+            trigger.size = new Vector3(8f, 4f, 2f);
+        }
+
+        // Spawns two players and a ball as network objects and runs InitializeMatch; the match then
+        // plays out in MatchDriver.Update.
+        public void StartMatch(float seconds)
+        {
+            MatchStateController controller = MatchStateController.Instance;
+            controller.MapInitializer = Object.FindObjectOfType<MapInitializer>();
+            controller.ActiveMap = new MapSO();
+            controller.ActiveMap.Data.SceneName = SceneManager.GetActiveScene().name;
+            MatchDataManager.Instance.ActiveMatch = new MatchData { mapId = controller.ActiveMap.Data.SceneName, matchDuration = Mathf.CeilToInt(seconds) };
+            LobbyPlayerDataManager.Instance.Players.Clear();
+
+            var driver = new GameObject("Match").AddComponent<MatchDriver>();
+            driver.Duration = seconds;
+            Il2CppReferenceArray<BeetleActor> classes = BeetleClassesSO.Data.BeetleClasses;
+            for (int i = 0; i < 2; i++)
+            {
+                BeetleActor beetle = Object.Instantiate(classes[i], new Vector3(i == 0 ? -5f : 5f, 0f, 0f), Quaternion.identity);
+                beetle.Team = i == 0 ? TeamType.Blue : TeamType.Red;
+                beetle.PlayerId = (ulong)i;
+                LobbyPlayerDataManager.Instance.Players.Add(new LobbyPlayerDataManager.Player { clientId = (ulong)i, userId = 1000UL + (ulong)i, DisplayName = "Player" + (i + 1) });
+                NetworkObject network = beetle.GetComponent<NetworkObject>();
+                if (i == 0) network.Spawn(); else network.SpawnWithOwnership((ulong)i);
+                driver.Beetles.Add(beetle);
+            }
+            driver.Ball = Object.Instantiate(NetworkPrefabSpawner.Instance.dungBallPrefab, new Vector3(0f, 0.5f, 0f), Quaternion.identity);
+            driver.Ball.GetComponent<NetworkObject>().Spawn();
+            controller.InitializeMatch();
+        }
+    }
+
+    // The match as the game plays it: players circle, the ball rolls toward the red goal, blue scores
+    // halfway, the match completes at its end and the game returns to the main menu 3 s later.
+    public sealed class MatchDriver : MonoBehaviour
+    {
+        public readonly List<BeetleActor> Beetles = new();
+        public DungBall Ball;
+        public float Duration;
+        private float _elapsed;
+        private bool _scored;
+        private bool _completed;
+
+        private void Update()
+        {
+            _elapsed += Time.deltaTime;
+            for (int i = 0; i < Beetles.Count; i++)
+            {
+                if (Beetles[i] == null) continue;
+                float angle = _elapsed + i * Mathf.PI;
+                Beetles[i].transform.position = new Vector3(Mathf.Cos(angle) * 5f, 0f, Mathf.Sin(angle) * 5f);
+                Beetles[i].transform.rotation = Quaternion.Euler(0f, -angle * Mathf.Rad2Deg, 0f);
+            }
+            float half = Duration * 0.5f;
+            if (Ball != null && !_scored) Ball.transform.position = new Vector3(0f, 0.5f, Mathf.Lerp(0f, 25f, _elapsed / half));
+            if (!_scored && _elapsed >= half)
+            {
+                _scored = true;
+                GameEvents.InvokeGoalScored(new GoalScoredData { ScoringTeam = TeamType.Blue, BallNetworkObjectId = Ball.GetComponent<NetworkObject>().NetworkObjectId, Position = Ball.transform.position });
+                Ball.transform.position = new Vector3(0f, 0.5f, 0f);
+            }
+            if (!_completed && _elapsed >= Duration)
+            {
+                _completed = true;
+                MatchDataManager.Instance.CompleteMatch();
+            }
+            if (_completed && _elapsed >= Duration + 3f)
+            {
+                enabled = false;
+                SceneManager.LoadScene("MainMenu");
+            }
+        }
+    }
+}
