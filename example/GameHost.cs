@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Threading;
 using HarmonyLib;
 using Il2Cpp;
 using MelonLoader;
@@ -86,6 +87,8 @@ namespace Example
             Mod.OnLateUpdate();
             GUIHost.RunOnGUI(Mod.OnGUI);
             EngineHost.EndFrame();
+            // The game's frames take real time, in which the mod's background saves and reads run.
+            Thread.Sleep(1);
         }
 
         public void Frames(int count)
@@ -153,6 +156,8 @@ namespace Example
             text.AppendLine("scene: " + SceneManager.GetActiveScene().name);
             foreach (GUIDrawRecord drawn in GUIHost.Drawn)
                 text.AppendLine("  " + drawn.Kind + " \"" + drawn.Text + "\" at " + Format(drawn.Rect));
+            PauseMenu pause = UnityEngine.Object.FindObjectOfType<PauseMenu>();
+            if (pause != null && pause.IsOpen) text.AppendLine("pause menu: open");
             Camera camera = Camera.main;
             if (camera != null) text.AppendLine("camera: " + Format(camera.transform.position));
             foreach (var beetle in UnityEngine.Object.FindObjectsOfType<BeetleActor>())

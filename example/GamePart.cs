@@ -135,6 +135,7 @@ namespace Example
                 if (i == 0) network.Spawn(); else network.SpawnWithOwnership((ulong)i);
                 driver.Beetles.Add(beetle);
             }
+            PlayerCamera.Instance.TrackingTarget = driver.Beetles[0].transform;
             driver.Ball = Object.Instantiate(NetworkPrefabSpawner.Instance.dungBallPrefab, new Vector3(0f, 0.5f, 0f), Quaternion.identity);
             driver.Ball.GetComponent<NetworkObject>().Spawn();
             controller.InitializeMatch();
