@@ -5,7 +5,6 @@ using System.IO;
 using System.Threading.Tasks;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using Il2CppInterop.Runtime.Injection;
 using Il2CppTMPro;
 using MelonLoader;
 using MelonLoader.Utils;

@@ -10,7 +10,6 @@ using Il2CppFMODUnity;
 using Il2Cpp;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using Il2CppInterop.Runtime.Runtime;
 using MelonLoader;
 using Unity.Cinemachine;
 using Unity.Netcode;

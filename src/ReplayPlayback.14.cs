@@ -4,20 +4,15 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Diagnostics;
 using Il2Cpp;
-using Il2CppSystem.Threading.Tasks;
 using Il2CppFMODUnity;
-using Il2CppFacepunch.Steamworks;
 using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.Injection;
 using Il2CppFMOD;
 using Il2CppFMOD.Studio;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using UnityEngine.VFX;
-using UnityEngine.InputSystem.UI;
 using Unity.Cinemachine;
-using TMPro;
 
 namespace BeetleballReplayMod;
 

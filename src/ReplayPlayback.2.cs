@@ -7,7 +7,6 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2Cpp;
 using MelonLoader;
 using UnityEngine;
-using UnityEngine.Rendering;
 
 namespace BeetleballReplayMod
 {

@@ -1,18 +1,13 @@
 using System;
 using System.Collections.Generic;
 using Il2CppFMODUnity;
-using UnityEngine.Rendering;
 using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Unity.Cinemachine;
-using Unity.Collections;
 using Unity.Netcode;
 using Il2Cpp;
 using UnityEngine;
-using UnityEngine.Events;
 using UnityEngine.EventSystems;
-using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 using Component = UnityEngine.Component;
 using CursorLockMode = UnityEngine.CursorLockMode;

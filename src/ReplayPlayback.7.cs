@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using MelonLoader;
 using UnityEngine;
-using UnityEngine.Rendering;
 using UnityEngine.SceneManagement;
 using Unity.Cinemachine;
 using Il2Cpp;
