@@ -48,10 +48,29 @@ namespace Example
             Assembly assembly = FindMelonAssembly();
             MelonInfoAttribute info = assembly.GetCustomAttribute<MelonInfoAttribute>();
             Mod = (MelonMod)Activator.CreateInstance(info.SystemType);
-            new Harmony(info.Name).PatchAll(assembly);
+            // A later start in the same process (the tests) replaces the earlier start's patches.
+            var harmony = new Harmony(info.Name);
+            harmony.UnpatchAll(info.Name);
+            harmony.PatchAll(assembly);
+            InstallExplorerStandIn();
             Mod.OnInitializeMelon();
             SceneManager.LoadScene("MainMenu");
             Frames(1);
+        }
+
+        private static readonly string SystemPath = Environment.GetEnvironmentVariable("PATH");
+
+        // "Open replay folder" starts the Windows file explorer; off Windows a stand-in script, first on
+        // PATH, lists the folder it is asked to open (also into explorer.log beside it).
+        private void InstallExplorerStandIn()
+        {
+            if (OperatingSystem.IsWindows()) return;
+            string folder = Path.Combine(_userData, "stand-ins");
+            string script = Path.Combine(folder, "explorer.exe");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(script, "#!/bin/sh\n# Stand-in for the Windows file explorer: lists the folder it is asked to open.\nls -1 \"$1\" | tee \"$(dirname \"$0\")/explorer.log\"\n");
+            File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            Environment.SetEnvironmentVariable("PATH", folder + Path.PathSeparator + SystemPath);
         }
 
         private static Assembly FindMelonAssembly()
@@ -96,7 +115,8 @@ namespace Example
             for (int i = 0; i < count; i++) Frame();
         }
 
-        public void Key(KeyCode key) => Frame(() => EngineHost.TapKey(key));
+        // Keys pressed together for one frame (a modifier with a key).
+        public void Key(params KeyCode[] keys) => Frame(() => { foreach (KeyCode key in keys) EngineHost.TapKey(key); });
 
         public void Hold(KeyCode key, float seconds)
         {
@@ -179,12 +199,12 @@ namespace Example
             if (words.Length == 0) return true;
             float Number(int index) => index < words.Length && float.TryParse(words[index], NumberStyles.Float, CultureInfo.InvariantCulture, out float value)
                 ? value : throw new ArgumentException("'" + words[0] + "' needs a number as word " + index);
-            KeyCode Key(int index) => index < words.Length && Enum.TryParse(words[index], true, out KeyCode key)
-                ? key : throw new ArgumentException("'" + words[0] + "' needs a KeyCode name");
+            KeyCode Parse(string name) => Enum.TryParse(name, true, out KeyCode key) ? key : throw new ArgumentException("'" + words[0] + "' needs a KeyCode name");
+            KeyCode Key(int index) => Parse(index < words.Length ? words[index] : string.Empty);
             switch (words[0])
             {
                 case "frames": Frames((int)Number(1)); break;
-                case "key": this.Key(Key(1)); break;
+                case "key": this.Key((words.Length > 1 ? words[1] : string.Empty).Split('+').Select(Parse).ToArray()); break;
                 case "hold": Hold(Key(1), Number(2)); break;
                 case "text": Text(line.Substring(line.IndexOf("text", StringComparison.Ordinal) + 5)); break;
                 case "click": Click(Number(1), Number(2)); break;

@@ -39,9 +39,20 @@ namespace Example
             var services = new GameObject("GameServices");
             Object.DontDestroyOnLoad(services);
             NetworkManager.Singleton = services.AddComponent<NetworkManager>();
+            services.AddComponent<NetworkEffectSpawner>();
             NetworkPrefabSpawner spawner = services.AddComponent<NetworkPrefabSpawner>();
             spawner.dungBallPrefab = dungBall;
             spawner.spectatorPrefab = spectatorActor;
+
+            CosmeticsManager cosmetics = services.AddComponent<CosmeticsManager>();
+            var skins = new CosmeticCategorySO { Type = CosmeticType.Skin };
+            skins.Cosmetics.Add(new BeetleSkinDataSO { Id = "skin_stag_gold", DisplayName = "Golden Stag", BeetleType = BeetleType.Stag });
+            skins.Cosmetics.Add(new BeetleSkinDataSO { Id = "skin_cyborg_chrome", DisplayName = "Chrome Cyborg", BeetleType = BeetleType.Cyborg });
+            var hats = new CosmeticCategorySO { Type = CosmeticType.Hat, MaxEquipped = 3 };
+            hats.Cosmetics.Add(new CosmeticDataSO { Id = "hat_top", DisplayName = "Top Hat" });
+            hats.Cosmetics.Add(new CosmeticDataSO { Id = "hat_crown", DisplayName = "Crown" });
+            cosmetics.CosmeticCategories[CosmeticType.Skin] = skins;
+            cosmetics.CosmeticCategories[CosmeticType.Hat] = hats;
         }
 
         private static BeetleActor CreateBeetlePrefab(string name, BeetleType type)
@@ -79,6 +90,7 @@ namespace Example
             floor.transform.localPosition = new Vector3(0f, -0.5f, 0f);
             CreateGoal(map, TeamType.Blue, new Vector3(0f, 0f, -25f));
             CreateGoal(map, TeamType.Red, new Vector3(0f, 0f, 25f));
+            Child(map, "GoalArch", new Vector3(0f, 4f, 27f)).AddComponent<MeshRenderer>();
 
             var pause = new GameObject("PauseMenu");
             pause.AddComponent<PauseMenu>().panelRoot = Child(pause, "Panel");
