@@ -29,6 +29,9 @@ namespace Example
             dungBall.Data = new DungBallDataSO { MaxSize = 10, ScoreableSize = 5 };
             dungBall.ModelRoot = Child(ball, "Model");
             dungBall.MeshRenderer = dungBall.ModelRoot.AddComponent<MeshRenderer>();
+            DungBallAttachmentsController attachments = ball.AddComponent<DungBallAttachmentsController>();
+            attachments.attachmentsDictionary[DungBallAttachmentsController.AttachmentType.Spiky] = new DungBallAttachmentSO { attachmentVisualPrefab = VisualAsset("DungBall_SpikyVisual") };
+            attachments.attachmentsDictionary[DungBallAttachmentsController.AttachmentType.Thruster] = new DungBallAttachmentSO_Thruster { attachmentVisualPrefab = VisualAsset("CyborgBeetle_BallThrusterVisual") };
 
             GameObject spectator = EngineHost.CreateAsset("Spectator");
             spectator.AddComponent<NetworkObject>();
@@ -63,6 +66,13 @@ namespace Example
             actor.ClassData = new BeetleClassDataSO { BeetleType = type };
             Child(beetle, "Model").AddComponent<MeshRenderer>();
             return actor;
+        }
+
+        private static GameObject VisualAsset(string name)
+        {
+            GameObject visual = EngineHost.CreateAsset(name);
+            visual.AddComponent<MeshRenderer>();
+            return visual;
         }
 
         private static GameObject Child(GameObject parent, string name, Vector3 localPosition = default)

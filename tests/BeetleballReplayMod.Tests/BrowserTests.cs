@@ -53,13 +53,8 @@ namespace BeetleballReplayMod.Tests
         {
             _session = new HostSession(_userData);
             _session.Run("key F8");
-            string screen = _session.Screen();
-            for (int i = 0; i < 3000 && screen.Contains("·   ...", StringComparison.Ordinal); i++)
-            {
-                _session.Host.Frame();
-                screen = _session.Screen();
-            }
-            return screen;
+            _session.WaitFor(() => !_session.Screen().Contains("·   ...", StringComparison.Ordinal));
+            return _session.Screen();
         }
 
         private static string Title(ReplayData data) =>

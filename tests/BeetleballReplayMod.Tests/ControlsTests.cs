@@ -22,7 +22,7 @@ namespace BeetleballReplayMod.Tests
             _s.RecordMatch();
             _s.Run("key F8", "frames 5");
             Click("Map_Test");
-            for (int i = 0; i < 600 && !_s.Output.Contains("Replay map loaded"); i++) _s.Host.Frame();
+            _s.WaitFor(() => _s.Output.Contains("Replay map loaded"));
             _s.Run("frames 30");
         }
 
@@ -243,11 +243,11 @@ namespace BeetleballReplayMod.Tests
             Click("Settings");
             Click("Open replay folder");
             string listing = Path.Combine(_s.UserData, "stand-ins", "explorer.log");
-            for (int i = 0; i < 300 && !(File.Exists(listing) && File.ReadAllText(listing).Contains(replay)); i++) _s.Host.Frame();
+            _s.WaitFor(() => File.Exists(listing) && File.ReadAllText(listing).Contains(replay));
             Assert.Contains(replay, File.ReadAllText(listing));
             Click("Back");
             Click("Map_Test");
-            for (int i = 0; i < 600 && !Playback.IsActive; i++) _s.Host.Frame();
+            _s.WaitFor(() => Playback.IsActive);
             _s.Run("key T", "frames 1");
             Assert.True(Playback.IsPaused);
         }

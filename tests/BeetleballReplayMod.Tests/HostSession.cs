@@ -24,11 +24,19 @@ namespace BeetleballReplayMod.Tests
         public string UserData { get; }
         public string ReplayFolder { get; }
         public string Output => _output.ToString();
+        private int Saves => Output.Split("Replay saved: ").Length - 1;
 
         // Runs command lines as the example reads them from standard input.
         public void Run(params string[] lines)
         {
             foreach (string line in lines) Host.Execute(line);
+        }
+
+        // Runs frames until the condition holds: the mod's saves, reads and scans run in the
+        // background and can take seconds on a busy machine.
+        public void WaitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 30000 && !condition(); i++) Host.Frame();
         }
 
         public string Screen()
@@ -40,9 +48,12 @@ namespace BeetleballReplayMod.Tests
         // Records a match of the given length and waits until its file is saved.
         public string RecordMatch(float seconds = 20f)
         {
+            int saved = Saves;
             Run("match Map_Test " + seconds.ToString(System.Globalization.CultureInfo.InvariantCulture), "frames " + (int)((seconds + 4f) * 60f));
-            for (int i = 0; i < 600 && Directory.GetFiles(ReplayFolder, "*.bbr").Length == 0; i++) Host.Frame();
-            return Directory.GetFiles(ReplayFolder, "*.bbr")[0];
+            WaitFor(() => Saves > saved);
+            string output = Output;
+            int start = output.LastIndexOf("Replay saved: ", StringComparison.Ordinal) + "Replay saved: ".Length;
+            return output.Substring(start, output.IndexOf('\n', start) - start).Trim();
         }
 
         public void Dispose()

@@ -24,7 +24,7 @@ namespace BeetleballReplayMod.Tests
         private string RecordWithBookmark()
         {
             _s.Run("match Map_Test 20", "frames 240", "hold Backspace 0.6", "frames 1230");
-            for (int i = 0; i < 600 && Directory.GetFiles(_s.ReplayFolder, "*.bbr").Length == 0; i++) _s.Host.Frame();
+            _s.WaitFor(() => _s.Output.Contains("Replay saved: "));
             return Directory.GetFiles(_s.ReplayFolder, "*.bbr").Single();
         }
 
@@ -37,7 +37,7 @@ namespace BeetleballReplayMod.Tests
 
         private void WaitForPlayback()
         {
-            for (int i = 0; i < 600 && !Playback.IsActive; i++) _s.Host.Frame();
+            _s.WaitFor(() => Playback.IsActive);
             Assert.True(Playback.IsActive);
         }
 
@@ -235,7 +235,7 @@ namespace BeetleballReplayMod.Tests
             byte[] bytes = File.ReadAllBytes(file);
             File.WriteAllBytes(file, bytes.Take(bytes.Length / 2).ToArray());
             Pick();
-            for (int i = 0; i < 600 && !_s.Output.Contains("Could not load replay: "); i++) _s.Host.Frame();
+            _s.WaitFor(() => _s.Output.Contains("Could not load replay: "));
             _s.Run("frames 2");
 
             Assert.Contains("Could not load replay: ", _s.Output);

@@ -11,7 +11,7 @@ namespace BeetleballReplayMod.Tests
     {
         private static string SavedReplay(HostSession session)
         {
-            for (int i = 0; i < 6000 && !session.Output.Contains("Replay saved: "); i++) session.Host.Frame();
+            session.WaitFor(() => session.Output.Contains("Replay saved: "));
             return Directory.GetFiles(session.ReplayFolder, "*.bbr").Single();
         }
 
@@ -98,7 +98,7 @@ namespace BeetleballReplayMod.Tests
             using var second = new HostSession(first.UserData);
             Assert.Contains("Label \"Press F9 for Replay Mod Menu\"", second.Screen());
             Assert.Contains("LaunchHintCount = 2", File.ReadAllText(Path.Combine(second.UserData, "MelonPreferences.cfg")));
-            for (int i = 0; i < 6000 && !second.Output.Contains("Embedded legacy"); i++) second.Host.Frame();
+            second.WaitFor(() => second.Output.Contains("Embedded legacy"));
             Assert.Contains("Embedded legacy star sidecars into 1 replay file(s).", second.Output);
             string migrated = Path.Combine(second.ReplayFolder, "STARRED legacy.bbr");
             Assert.False(File.Exists(ReplayBookmarkStore.GetPath(legacyPath)));
