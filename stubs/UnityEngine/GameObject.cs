@@ -59,7 +59,7 @@ namespace UnityEngine
 
         private void Attach(Component c)
         {
-            c.AttachedTo = this;
+            c.OwnerObject = this;
             if (c is Transform t) { _transform = t; Components.Insert(0, t); } else Components.Add(c);
         }
 
@@ -142,28 +142,28 @@ namespace UnityEngine
 
     public partial class Component
     {
-        internal GameObject AttachedTo;
+        internal GameObject OwnerObject;
 
-        public GameObject gameObject => AttachedTo;
-        public Transform transform => AttachedTo?.transform;
-        public override string name { get => AttachedTo != null ? AttachedTo.name : base.name; set { if (AttachedTo != null) AttachedTo.name = value; else base.name = value; } }
-        public string tag { get => AttachedTo.tag; set => AttachedTo.tag = value; }
+        public GameObject gameObject => OwnerObject;
+        public Transform transform => OwnerObject?.transform;
+        public override string name { get => OwnerObject != null ? OwnerObject.name : base.name; set { if (OwnerObject != null) OwnerObject.name = value; else base.name = value; } }
+        public string tag { get => OwnerObject.tag; set => OwnerObject.tag = value; }
 
-        public bool CompareTag(string tag) => AttachedTo.CompareTag(tag);
+        public bool CompareTag(string tag) => OwnerObject.CompareTag(tag);
 
-        public T GetComponent<T>() => AttachedTo.GetComponent<T>();
-        public Component GetComponent(Il2CppSystem.Type type) => AttachedTo.GetComponent(type);
-        public Il2CppArrayBase<T> GetComponents<T>() => AttachedTo.GetComponents<T>();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => AttachedTo.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Il2CppSystem.Type type, bool includeInactive = false) => AttachedTo.GetComponentInChildren(type, includeInactive);
-        public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive = false) => AttachedTo.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>(bool includeInactive = false) => AttachedTo.GetComponentInParent<T>(includeInactive);
-        public Component GetComponentInParent(Il2CppSystem.Type type, bool includeInactive = false) => AttachedTo.GetComponentInParent(type, includeInactive);
+        public T GetComponent<T>() => OwnerObject.GetComponent<T>();
+        public Component GetComponent(Il2CppSystem.Type type) => OwnerObject.GetComponent(type);
+        public Il2CppArrayBase<T> GetComponents<T>() => OwnerObject.GetComponents<T>();
+        public T GetComponentInChildren<T>(bool includeInactive = false) => OwnerObject.GetComponentInChildren<T>(includeInactive);
+        public Component GetComponentInChildren(Il2CppSystem.Type type, bool includeInactive = false) => OwnerObject.GetComponentInChildren(type, includeInactive);
+        public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive = false) => OwnerObject.GetComponentsInChildren<T>(includeInactive);
+        public T GetComponentInParent<T>(bool includeInactive = false) => OwnerObject.GetComponentInParent<T>(includeInactive);
+        public Component GetComponentInParent(Il2CppSystem.Type type, bool includeInactive = false) => OwnerObject.GetComponentInParent(type, includeInactive);
 
         internal override void DestroyNow()
         {
             if (this is Behaviour b) EngineHost.BeforeDestroy(b);
-            AttachedTo?.Components.Remove(this);
+            OwnerObject?.Components.Remove(this);
             Unregister();
         }
     }
@@ -181,7 +181,7 @@ namespace UnityEngine
             set { if (Enabled == value) return; Enabled = value; EngineHost.Refresh(this); }
         }
 
-        public bool isActiveAndEnabled => Enabled && AttachedTo != null && AttachedTo.activeInHierarchy;
+        public bool isActiveAndEnabled => Enabled && OwnerObject != null && OwnerObject.activeInHierarchy;
     }
 
     public partial class MonoBehaviour

@@ -77,6 +77,7 @@ namespace BeetleballReplayMod.Tests
             Vector3 direction = new Vector3(3f, 0f, 4f).normalized;
             int ball = PlayEdited((data, id) =>
             {
+                foreach (ReplayEntityState state in BallStates(data, id, 0f, data.Duration)) state.Scale = new ReplayVector3(1.5f, 1.5f, 1.5f);
                 foreach (ReplayEntityState state in BallStates(data, id, 3f, 5f)) state.AttachmentMask |= 1u;
                 foreach (ReplayEntityState state in BallStates(data, id, 4f, 6f))
                 {
