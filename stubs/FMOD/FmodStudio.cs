@@ -5,23 +5,16 @@ using System.Collections.Generic;
 
 namespace Il2CppFMOD
 {
-    public enum RESULT { OK, ERR_INVALID_HANDLE, ERR_INVALID_PARAM }
+    public enum RESULT { OK, ERR_INVALID_HANDLE }
 
-    public partial struct GUID : IEquatable<GUID>
+    public partial struct GUID
     {
         private readonly Guid _value;
 
         public GUID(Guid value) { _value = value; }
 
-        public bool IsNull => _value == Guid.Empty;
-
         public static GUID Parse(string text) => new GUID(Guid.Parse(text));
 
-        public bool Equals(GUID other) => _value == other._value;
-        public override bool Equals(object obj) => obj is GUID other && Equals(other);
-        public override int GetHashCode() => _value.GetHashCode();
-        public static bool operator ==(GUID a, GUID b) => a.Equals(b);
-        public static bool operator !=(GUID a, GUID b) => !a.Equals(b);
         public override string ToString() => _value.ToString("B");
     }
 
@@ -32,13 +25,13 @@ namespace Il2CppFMOD
 
     public struct ATTRIBUTES_3D
     {
-        public VECTOR position, velocity, forward, up;
+        public VECTOR position, forward, up;
     }
 }
 
 namespace Il2CppFMOD.Studio
 {
-    public enum PLAYBACK_STATE { PLAYING, SUSTAINING, STOPPED, STARTING, STOPPING }
+    public enum PLAYBACK_STATE { PLAYING, STOPPED, STOPPING }
     public enum STOP_MODE { ALLOWFADEOUT, IMMEDIATE }
 
     // What one event instance holds; EventInstance is a handle to it.
@@ -58,8 +51,6 @@ namespace Il2CppFMOD.Studio
         private readonly EventInstanceState _state;
 
         public EventInstance(EventInstanceState state) { _state = state; }
-
-        public EventInstanceState State => _state;
 
         // A released instance lives on until it stops, as a handle does in the real engine.
         public bool isValid() => _state != null && !(_state.Released && _state.State == PLAYBACK_STATE.STOPPED);

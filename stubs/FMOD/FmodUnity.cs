@@ -10,8 +10,6 @@ namespace Il2CppFMODUnity
     {
         public GUID Guid;
         public string Path;
-
-        public bool IsNull => Guid.IsNull && string.IsNullOrEmpty(Path);
     }
 
     public static partial class RuntimeManager
@@ -63,12 +61,6 @@ namespace Il2CppFMODUnity
             _instance.stop(AllowFadeout ? STOP_MODE.ALLOWFADEOUT : STOP_MODE.IMMEDIATE);
             _instance.release();
             _instance = default;
-        }
-
-        public bool IsPlaying()
-        {
-            PLAYBACK_STATE state = PLAYBACK_STATE.STOPPED;
-            return _instance.isValid() && _instance.getPlaybackState(ref state) == RESULT.OK && state != PLAYBACK_STATE.STOPPED;
         }
     }
 }

@@ -27,13 +27,12 @@ namespace Il2Cpp
         }
     }
 
-    // A countdown started with a duration; Progress runs 0..1 over it on the game clock.
+    // A countdown of Duration from StartTime; Progress runs 0..1 over it on the game clock.
     public partial class GameTimer
     {
         public float Duration;
         public float StartTime = float.NegativeInfinity;
 
-        public void Start(float duration) { Duration = duration; StartTime = Time.time; }
         public float Progress => Duration <= 0f ? 1f : Mathf.Clamp01((Time.time - StartTime) / Duration);
         public bool IsComplete => Progress >= 1f;
     }

@@ -183,7 +183,7 @@ namespace Il2Cpp
 
     public partial class GoalReplayManager
     {
-        public enum ReplayObjectType { Beetle, Ball }
+        public enum ReplayObjectType { Beetle }
 
         public partial class ReplayModifierVisualState { public ModifierType type; }
 
@@ -311,7 +311,6 @@ namespace Il2Cpp
         public float _Amplitude_k__BackingField;
 
         public bool IsSpeaking => _IsSpeaking_k__BackingField;
-        public float Amplitude => _Amplitude_k__BackingField;
     }
 
     public partial class BeetleSpeakingVisualsController

@@ -134,7 +134,6 @@ namespace Il2Cpp
                 public bool enabled;
 
                 public void Enable() { enabled = true; }
-                public void Disable() { enabled = false; }
             }
 
             public ActionSet m_Actions = new ActionSet();

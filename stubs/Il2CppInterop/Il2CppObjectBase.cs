@@ -1,5 +1,5 @@
 // Stand-in for Il2CppInterop's Il2CppObjectBase (not the real interop layer): the root of every wrapped object,
-// with a stable per-object Pointer and the TryCast/Cast conversions (a plain cast, or a wrapper for game interfaces).
+// with a stable per-object Pointer and the TryCast conversion (a plain cast, or a wrapper for game interfaces).
 using System;
 using System.Reflection;
 using System.Threading;
@@ -35,13 +35,6 @@ namespace Il2CppInterop.Runtime.InteropTypes
             if (check != null && ctor != null && check.ReturnType == typeof(bool) && (bool)check.Invoke(null, new object[] { this }))
                 return (T)ctor.Invoke(new object[] { this });
             return null;
-        }
-
-        public T Cast<T>() where T : Il2CppObjectBase
-        {
-            T result = TryCast<T>();
-            if (result == null) throw new InvalidCastException("Can't cast " + GetType().FullName + " to " + typeof(T).FullName);
-            return result;
         }
     }
 }

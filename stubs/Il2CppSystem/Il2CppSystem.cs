@@ -10,8 +10,6 @@ namespace Il2CppSystem
         public Type(System.Type systemType) { SystemType = systemType; }
 
         public System.Type SystemType { get; }
-
-        public override string ToString() => SystemType.ToString();
     }
 
     public partial struct Nullable<T>

@@ -11,20 +11,11 @@ namespace MelonLoader
 {
     public static partial class MelonPreferences
     {
-        private static readonly Dictionary<string, MelonPreferences_Category> s_categories = new Dictionary<string, MelonPreferences_Category>();
-
         public static string FilePath => Path.Combine(MelonEnvironment.UserDataDirectory, "MelonPreferences.cfg");
 
         // A category is created fresh each time and takes its saved values from the file.
-        public static MelonPreferences_Category CreateCategory(string identifier)
-        {
-            var category = new MelonPreferences_Category(identifier, ReadFile().TryGetValue(identifier, out var saved) ? saved : null);
-            s_categories[identifier] = category;
-            return category;
-        }
-
-        public static MelonPreferences_Category GetCategory(string identifier) =>
-            s_categories.TryGetValue(identifier, out var category) ? category : null;
+        public static MelonPreferences_Category CreateCategory(string identifier) =>
+            new MelonPreferences_Category(identifier, ReadFile().TryGetValue(identifier, out var saved) ? saved : null);
 
         // Category -> (key -> raw text), in file order.
         internal static Dictionary<string, List<KeyValuePair<string, string>>> ReadFile()
@@ -122,13 +113,6 @@ namespace MelonLoader
             if (index >= 0 && MelonPreferences.TryParse(_saved[index].Value, typeof(T), out object value)) entry.Value = (T)value;
             _entries.Add(entry);
             return entry;
-        }
-
-        public MelonPreferences_Entry<T> GetEntry<T>(string identifier)
-        {
-            foreach (MelonPreferences_Entry entry in _entries)
-                if (entry.Identifier == identifier) return entry as MelonPreferences_Entry<T>;
-            return null;
         }
 
         public void SaveToFile(bool printmsg = true)

@@ -1,5 +1,5 @@
-// Stand-in for the Steam client library (not the real Steam API): the local user's id and name (set by the host)
-// and friends' names looked up from a table the host fills.
+// Stand-in for the Steam client library (not the real Steam API): the local user's id and name and friends' names
+// looked up from a table; plain settable state, empty unless a host sets it.
 using System.Collections.Generic;
 
 namespace Il2CppSteamworks
@@ -10,8 +10,6 @@ namespace Il2CppSteamworks
 
         public static implicit operator SteamId(ulong value) => new SteamId { Value = value };
         public static implicit operator ulong(SteamId id) => id.Value;
-
-        public override string ToString() => Value.ToString();
     }
 
     public static partial class SteamClient

@@ -1,8 +1,7 @@
-// Stand-in for Unity Netcode (not the real networking library): the manager with its roles and prefab list,
+// Stand-in for Unity Netcode (not the real networking library): the manager with its listening state and prefab list,
 // network objects that get an id when spawned and tell their behaviours, network variables and lists.
 // No transport: everything runs on the one local host.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -13,9 +12,6 @@ namespace Unity.Netcode
         public static NetworkManager Singleton { get; set; }
 
         public NetworkConfig NetworkConfig = new NetworkConfig();
-        public bool IsServer { get; set; }
-        public bool IsClient { get; set; }
-        public bool IsHost { get; set; }
         public bool IsListening { get; set; }
         public ulong LocalClientId { get; set; }
 
@@ -33,16 +29,9 @@ namespace Unity.Netcode
             if (ReferenceEquals(Singleton, this)) Singleton = null;
         }
 
-        public bool StartHost()
-        {
-            IsServer = IsClient = IsHost = IsListening = true;
-            LocalClientId = 0;
-            return true;
-        }
-
         public void Shutdown(bool discardMessageQueue = false)
         {
-            IsServer = IsClient = IsHost = IsListening = false;
+            IsListening = false;
         }
     }
 
@@ -144,13 +133,6 @@ namespace Unity.Netcode
         [field: NonSerialized] public bool IsLocalPlayer { get; set; }
         [field: NonSerialized] public ulong OwnerClientId { get; set; }
 
-        public NetworkObject NetworkObject => m_NetworkObject != null ? m_NetworkObject : GetComponentInParent<NetworkObject>(true);
-        public NetworkManager NetworkManager => m_NetworkManager != null ? m_NetworkManager : NetworkManager.Singleton;
-        public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
-        public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
-        public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
-        public ulong NetworkObjectId => NetworkObject != null ? NetworkObject.NetworkObjectId : 0UL;
-
         public virtual void OnNetworkSpawn() { }
         public virtual void OnNetworkDespawn() { }
     }
@@ -168,7 +150,7 @@ namespace Unity.Netcode
         }
     }
 
-    public partial class NetworkList<T> : IEnumerable<T>
+    public partial class NetworkList<T>
     {
         private readonly List<T> _items = new List<T>();
 
@@ -179,10 +161,5 @@ namespace Unity.Netcode
             get => _items[index];
             set => _items[index] = value;
         }
-
-        public void Add(T item) => _items.Add(item);
-
-        public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
     }
 }

@@ -22,21 +22,12 @@ namespace UnityEngine.VFX
         public void SetBool(string name, bool b) => Set(name, b);
         public void SetFloat(string name, float f) => Set(name, f);
         public void SetVector3(string name, Vector3 v) => Set(name, v);
-        public bool GetBool(string name) => Get(name, false);
-        public float GetFloat(string name) => Get(name, 0f);
-        public Vector3 GetVector3(string name) => Get(name, Vector3.zero);
 
         private void Set(string name, object value)
         {
             int i = _properties.FindIndex(p => p.Key == name);
             if (i >= 0) _properties[i] = new KeyValuePair<string, object>(name, value);
             else _properties.Add(new KeyValuePair<string, object>(name, value));
-        }
-
-        private T Get<T>(string name, T fallback)
-        {
-            int i = _properties.FindIndex(p => p.Key == name);
-            return i >= 0 && _properties[i].Value is T value ? value : fallback;
         }
     }
 }

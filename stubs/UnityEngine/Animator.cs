@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine's Animator (not the real engine): a state holder of parameters, speed and per-layer states
-// (current state, next state of a cross-fade, weights). Update really advances the normalized times and the cross-fade
-// (every state is taken as one second long); no clip is sampled. Hashes are CRC-32 of the name.
+// (current state, next state of a cross-fade, weights); its controller has one layer and declares no parameters. Update
+// really advances the normalized times and the cross-fade (every state is taken as one second long); no clip is sampled.
+// Hashes are CRC-32 of the name.
 using System.Collections.Generic;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
@@ -34,7 +35,6 @@ namespace UnityEngine
     {
         private string _name = string.Empty;
 
-        public string name { get => _name; set => _name = value ?? string.Empty; }
         public int nameHash => Animator.StringToHash(_name);
         public AnimatorControllerParameterType type;
     }
@@ -54,20 +54,6 @@ namespace UnityEngine
         public float speed = 1f;
         public bool applyRootMotion;
         public AnimatorCullingMode cullingMode;
-
-        // Host side: declares a parameter of the controller (value starts at zero/false).
-        public void AddParameter(string name, AnimatorControllerParameterType type)
-        {
-            _parameters.Add(new AnimatorControllerParameter { name = name, type = type });
-            _values.Add(0f);
-        }
-
-        // Host side: the controller's layer count (layer 0 has weight 1, added layers 0).
-        public void SetLayerCount(int count)
-        {
-            while (_layers.Count < count) _layers.Add(new Layer());
-            while (_layers.Count > count && _layers.Count > 1) _layers.RemoveAt(_layers.Count - 1);
-        }
 
         public int layerCount => _layers.Count;
         public Il2CppReferenceArray<AnimatorControllerParameter> parameters => _parameters.ToArray();

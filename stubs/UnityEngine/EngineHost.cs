@@ -105,8 +105,6 @@ namespace UnityEngine
             if (down) Input.Press(KeyCode.Mouse0 + button); else Input.Release(KeyCode.Mouse0 + button);
         }
 
-        public static void ScrollMouse(float delta) => Input.Scroll += delta;
-
         private static void RunPhase(string method)
         {
             var behaviours = new List<Behaviour>();
@@ -233,7 +231,6 @@ namespace UnityEngine
             var go = new GameObject(source.name) { tag = source.tag, layer = source.layer };
             go.ActiveSelf = source.ActiveSelf;
             map[source] = go;
-            if (source.transform.GetType() != typeof(Transform)) go.AddComponentCore(source.transform.GetType());
             map[source.transform] = go.transform;
             go.transform.CopyLocal(source.transform);
             for (int i = 1; i < source.Components.Count; i++)

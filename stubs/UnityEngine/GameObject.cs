@@ -15,8 +15,6 @@ namespace UnityEngine
         private bool _dying;
         private Transform _transform;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -63,24 +61,15 @@ namespace UnityEngine
             if (c is Transform t) { _transform = t; Components.Insert(0, t); } else Components.Add(c);
         }
 
-        // Creates and attaches a component without lifecycle calls; a Transform subtype replaces the Transform.
+        // Creates and attaches a component without lifecycle calls.
         internal Component AddComponentCore(Type type)
         {
             var c = (Component)Activator.CreateInstance(type, true);
-            if (c is Transform t)
-            {
-                Transform old = _transform;
-                Components.Remove(old);
-                Attach(t);
-                t.TakeOver(old);
-                old.Unregister();
-            }
-            else Attach(c);
+            Attach(c);
             return c;
         }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
-        public Component AddComponent(Il2CppSystem.Type componentType) => AddComponent(componentType.SystemType);
 
         private Component AddComponent(Type type)
         {
@@ -131,13 +120,9 @@ namespace UnityEngine
         internal static T First<T>(List<T> found) => found.Count > 0 ? found[0] : default;
 
         public T GetComponent<T>() => First(Search<T>(typeof(T), 0, true, true));
-        public Component GetComponent(Il2CppSystem.Type type) => First(Search<Component>(type.SystemType, 0, true, true));
-        public Il2CppArrayBase<T> GetComponents<T>() => Search<T>(typeof(T), 0, true, false).ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => First(Search<T>(typeof(T), 1, includeInactive, true));
-        public Component GetComponentInChildren(Il2CppSystem.Type type, bool includeInactive = false) => First(Search<Component>(type.SystemType, 1, includeInactive, true));
         public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive = false) => Search<T>(typeof(T), 1, includeInactive, false).ToArray();
         public T GetComponentInParent<T>(bool includeInactive = false) => First(Search<T>(typeof(T), 2, includeInactive, true));
-        public Component GetComponentInParent(Il2CppSystem.Type type, bool includeInactive = false) => First(Search<Component>(type.SystemType, 2, includeInactive, true));
     }
 
     public partial class Component
@@ -147,18 +132,13 @@ namespace UnityEngine
         public GameObject gameObject => OwnerObject;
         public Transform transform => OwnerObject?.transform;
         public override string name { get => OwnerObject != null ? OwnerObject.name : base.name; set { if (OwnerObject != null) OwnerObject.name = value; else base.name = value; } }
-        public string tag { get => OwnerObject.tag; set => OwnerObject.tag = value; }
 
         public bool CompareTag(string tag) => OwnerObject.CompareTag(tag);
 
         public T GetComponent<T>() => OwnerObject.GetComponent<T>();
-        public Component GetComponent(Il2CppSystem.Type type) => OwnerObject.GetComponent(type);
-        public Il2CppArrayBase<T> GetComponents<T>() => OwnerObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => OwnerObject.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Il2CppSystem.Type type, bool includeInactive = false) => OwnerObject.GetComponentInChildren(type, includeInactive);
         public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive = false) => OwnerObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => OwnerObject.GetComponentInParent<T>(includeInactive);
-        public Component GetComponentInParent(Il2CppSystem.Type type, bool includeInactive = false) => OwnerObject.GetComponentInParent(type, includeInactive);
 
         internal override void DestroyNow()
         {

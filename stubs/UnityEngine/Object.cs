@@ -56,7 +56,6 @@ namespace UnityEngine
 
         public static bool operator ==(Object a, Object b) => !Alive(a) && !Alive(b) || ReferenceEquals(a, b);
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object exists) => Alive(exists);
 
         public override bool Equals(object other) => other is Object o ? this == o : other == null && Destroyed;
         public override int GetHashCode() => _instanceId;
@@ -66,8 +65,6 @@ namespace UnityEngine
         internal virtual void DestroyNow() => Unregister();
 
         public static void Destroy(Object obj) { if (Alive(obj)) obj.DestroyNow(); }
-        public static void Destroy(Object obj, float t) => Destroy(obj);
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
 
         public static void DontDestroyOnLoad(Object target)
         {
@@ -102,9 +99,6 @@ namespace UnityEngine
             }
             return result;
         }
-
-        public static Il2CppArrayBase<T> FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
-            => FindLive<T>(typeof(T), false).ToArray();
 
         public static Il2CppArrayBase<T> FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
             => FindLive<T>(typeof(T), findObjectsInactive == FindObjectsInactive.Include).ToArray();

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's physics (not the real engine): colliders and rigidbodies are plain state holders (nothing is
-// simulated); raycasts are real ray/box/sphere math over the live, enabled colliders.
+// simulated); raycasts are real ray/box math over the live, enabled colliders.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -111,28 +111,6 @@ namespace UnityEngine
             Vector3 origin = transform.InverseTransformPoint(ray.origin);
             Vector3 direction = transform.InverseTransformPoint(ray.origin + ray.direction) - origin;
             return Physics.IntersectBox(origin, direction, center - size * 0.5f, center + size * 0.5f, out distance);
-        }
-    }
-
-    public partial class SphereCollider : Collider
-    {
-        public Vector3 center;
-        public float radius = 0.5f;
-
-        private float WorldRadius { get { Vector3 s = transform.lossyScale; return radius * Mathf.Max(Mathf.Abs(s.x), Mathf.Max(Mathf.Abs(s.y), Mathf.Abs(s.z))); } }
-
-        public override Bounds bounds => new Bounds(transform.TransformPoint(center), Vector3.one * (2f * WorldRadius));
-
-        internal override bool Intersect(Ray ray, out float distance)
-        {
-            Vector3 toCenter = transform.TransformPoint(center) - ray.origin;
-            float r = WorldRadius, along = Vector3.Dot(toCenter, ray.direction);
-            float d2 = toCenter.sqrMagnitude - along * along;
-            distance = 0f;
-            if (d2 > r * r) return false;
-            float half = Mathf.Sqrt(r * r - d2);
-            distance = along - half;
-            return distance >= 0f;
         }
     }
 

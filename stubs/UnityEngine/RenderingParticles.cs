@@ -12,7 +12,6 @@ namespace UnityEngine
         private int _clearCount;
 
         public bool isPlaying => _playing && !_paused;
-        public bool isPaused => _paused;
 
         public MainModule main => new MainModule(this);
 
@@ -51,10 +50,6 @@ namespace UnityEngine
         private System.Collections.Generic.List<Vector3> _points = new System.Collections.Generic.List<Vector3>();
 
         public bool emitting = true;
-
-        public int positionCount => _points.Count;
-
-        public void AddPosition(Vector3 position) => _points.Add(position);
 
         public void Clear() => _points.Clear();
     }

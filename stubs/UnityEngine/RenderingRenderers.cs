@@ -93,7 +93,6 @@ namespace UnityEngine
         }
 
         public void SetPosition(int index, Vector3 position) => _positions[index] = position;
-        public Vector3 GetPosition(int index) => _positions[index];
 
         // The width at either end is the curve's value there times the multiplier.
         public float startWidth { get => widthCurve.Evaluate(0f) * widthMultiplier; set => SetEndWidth(0f, value); }
@@ -132,8 +131,6 @@ namespace UnityEngine
 
         public AnimationCurve(params Keyframe[] keys) { _keys = (Keyframe[])(keys ?? new Keyframe[0]).Clone(); System.Array.Sort(_keys, (a, b) => a.time.CompareTo(b.time)); }
 
-        public Keyframe[] keys => (Keyframe[])_keys.Clone();
-
         public float Evaluate(float time)
         {
             if (_keys.Length == 0) return 0f;
@@ -166,13 +163,9 @@ namespace UnityEngine
 
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
 
-        public bool HasProperty(string name) => IndexOf(Shader.PropertyToID(name)) >= 0;
         public void SetColor(string name, Color value) => Set(Shader.PropertyToID(name), value);
         public Color GetColor(string name) => Get(Shader.PropertyToID(name), Color.white);
-        public void SetFloat(string name, float value) => Set(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => Set(nameID, value);
-        public float GetFloat(string name) => Get(Shader.PropertyToID(name), 0f);
-        public float GetFloat(int nameID) => Get(nameID, 0f);
 
         private int IndexOf(int id) => _properties.FindIndex(p => p.Key == id);
 
@@ -223,7 +216,6 @@ namespace UnityEngine
         public int vertexCount => _vertices.Length;
 
         public Il2CppStructArray<Vector3> vertices { get => (Vector3[])_vertices.Clone(); set => _vertices = (Vector3[])value ?? new Vector3[0]; }
-        public Il2CppStructArray<Vector3> normals { get => (Vector3[])_normals.Clone(); set => _normals = (Vector3[])value ?? new Vector3[0]; }
         public Il2CppStructArray<Vector2> uv { get => (Vector2[])_uv.Clone(); set => _uv = (Vector2[])value ?? new Vector2[0]; }
         public Il2CppStructArray<int> triangles { get => (int[])_triangles.Clone(); set => _triangles = (int[])value ?? new int[0]; }
 

@@ -18,11 +18,9 @@ namespace UnityEngine.SceneManagement
 
         public int handle => _handle;
         public string name => Data?.Name;
-        public string path => Data?.Path;
         public int buildIndex => Data?.BuildIndex ?? -1;
         public bool isLoaded => Data != null && Data.Loaded;
         public bool IsValid() => isLoaded;
-        public int rootCount => Roots().Count;
 
         public Il2CppReferenceArray<GameObject> GetRootGameObjects() => Roots().ToArray();
 
@@ -46,7 +44,6 @@ namespace UnityEngine.SceneManagement
         internal sealed class SceneData
         {
             public string Name;
-            public string Path;
             public int BuildIndex;
             public bool Loaded = true;
         }
@@ -70,16 +67,16 @@ namespace UnityEngine.SceneManagement
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
         public static void LoadScene(string sceneName, LoadSceneMode mode) => s_pending.Add((sceneName, mode));
 
-        internal static Scene NewScene(string name, string path, int buildIndex)
+        internal static Scene NewScene(string name, int buildIndex)
         {
             int handle = ++s_nextHandle;
-            Scenes[handle] = new SceneData { Name = name, Path = path, BuildIndex = buildIndex };
+            Scenes[handle] = new SceneData { Name = name, BuildIndex = buildIndex };
             return new Scene(handle);
         }
 
         internal static Scene DontDestroyScene()
         {
-            if (!s_dontDestroy.IsValid()) s_dontDestroy = NewScene("DontDestroyOnLoad", "", -1);
+            if (!s_dontDestroy.IsValid()) s_dontDestroy = NewScene("DontDestroyOnLoad", -1);
             return s_dontDestroy;
         }
 
@@ -91,7 +88,7 @@ namespace UnityEngine.SceneManagement
             sceneLoaded = null;
             sceneUnloaded = null;
             s_dontDestroy = default;
-            s_active = NewScene("", "", -1);
+            s_active = NewScene("", -1);
         }
 
         internal static int FindBuildIndex(string sceneName)
@@ -129,7 +126,7 @@ namespace UnityEngine.SceneManagement
                     }
                 }
                 string path = BuildPaths[index];
-                Scene scene = NewScene(System.IO.Path.GetFileNameWithoutExtension(path), path, index);
+                Scene scene = NewScene(System.IO.Path.GetFileNameWithoutExtension(path), index);
                 if (mode == LoadSceneMode.Single) s_active = scene;
                 contentLoading?.Invoke(scene);
                 sceneLoaded?.Invoke(scene, mode);

@@ -13,7 +13,6 @@ namespace UnityEngine
 
         public static float time => Now;
         public static float deltaTime => InFixedStep ? fixedDeltaTime : Delta;
-        public static float unscaledTime => UnscaledNow;
         public static float unscaledDeltaTime => UnscaledDelta;
         public static float realtimeSinceStartup => UnscaledNow;
         public static int frameCount => Frames;
@@ -113,8 +112,6 @@ namespace UnityEngine
 
     public static partial class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
         public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
         public static void LogException(Exception exception) => Console.Error.WriteLine("Exception: " + exception);
     }
@@ -124,7 +121,6 @@ namespace UnityEngine
         private static System.Random s_random = new System.Random(0);
 
         public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : s_random.Next(minInclusive, maxExclusive);
-        public static float Range(float minInclusive, float maxInclusive) => minInclusive + (float)s_random.NextDouble() * (maxInclusive - minInclusive);
 
         internal static void ResetState() => s_random = new System.Random(0);
     }

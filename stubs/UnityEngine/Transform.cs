@@ -12,7 +12,7 @@ namespace UnityEngine
         private Quaternion _localRotation = Quaternion.identity;
         private Vector3 _localScale = Vector3.one;
 
-        public Transform parent { get => _parent; set => SetParent(value, true); }
+        public Transform parent => _parent;
         public Transform root { get { Transform t = this; while (t._parent != null) t = t._parent; return t; } }
         public int childCount => Children.Count;
         public Transform GetChild(int index) => Children[index];
@@ -75,8 +75,6 @@ namespace UnityEngine
             return current;
         }
 
-        public void SetParent(Transform p) => SetParent(p, true);
-
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (SetParentCore(p, worldPositionStays)) EngineHost.Refresh(gameObject);
@@ -100,18 +98,6 @@ namespace UnityEngine
             }
             if (p != null) gameObject.SetSceneRecursive(p.gameObject.scene);
             return true;
-        }
-
-        // Used when a Transform subtype replaces the plain Transform of a GameObject.
-        internal void TakeOver(Transform old)
-        {
-            _localPosition = old._localPosition;
-            _localRotation = old._localRotation;
-            _localScale = old._localScale;
-            Transform p = old._parent;
-            old.SetParentCore(null, false);
-            SetParentCore(p, false);
-            foreach (Transform child in old.Children.ToArray()) { old.Children.Remove(child); child._parent = this; Children.Add(child); }
         }
 
         internal void CopyLocal(Transform from)

@@ -3,20 +3,15 @@ namespace UnityEngine
 {
     public partial struct Vector2 { }
     public partial struct Vector3 { }
-    public partial struct Vector4 { }
     public partial struct Quaternion { }
     public partial struct Color { }
-    public partial struct Color32 { }
     public partial struct Rect { }
     public partial struct Bounds { }
     public partial struct Ray { }
-    public partial struct Matrix4x4 { }
-    public partial struct LayerMask { }
     public static partial class Mathf { }
     public static partial class Screen { }
     public static partial class Cursor { }
     public static partial class GUI { }
-    public static partial class GUILayout { }
     public static partial class GUIUtility { }
     public partial class Texture : Object { }
     public partial class Texture2D : Texture { }

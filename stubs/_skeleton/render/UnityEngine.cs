@@ -3,9 +3,7 @@ namespace UnityEngine
 {
     public partial struct RaycastHit { }
     public static partial class Physics { }
-    public partial class RectTransform : Transform { }
     public partial class Camera : Behaviour { }
-    public partial class Light : Behaviour { }
     public partial class Animator : Behaviour { }
     public partial class Canvas : Behaviour { }
     public partial class CanvasGroup : Behaviour { }
@@ -14,7 +12,6 @@ namespace UnityEngine
     public partial class SkinnedMeshRenderer : Renderer { }
     public partial class LineRenderer : Renderer { }
     public partial class TrailRenderer : Renderer { }
-    public partial class ParticleSystemRenderer : Renderer { }
     public partial class ParticleSystem : Component { }
     public partial class MeshFilter : Component { }
     public partial class Collider : Component { }
