@@ -179,7 +179,9 @@ namespace Example
             PauseMenu pause = UnityEngine.Object.FindObjectOfType<PauseMenu>();
             if (pause != null && pause.IsOpen) text.AppendLine("pause menu: open");
             Camera camera = Camera.main;
-            if (camera != null) text.AppendLine("camera: " + Format(camera.transform.position));
+            if (camera != null) text.AppendLine("camera: " + Format(camera.transform.position) + ", " + camera.clearFlags + " " + camera.backgroundColor);
+            Renderer[] renderers = UnityEngine.Object.FindObjectsOfType<Renderer>();
+            text.AppendLine("renderers: " + renderers.Count(r => r.enabled) + " of " + renderers.Length + " on");
             foreach (var beetle in UnityEngine.Object.FindObjectsOfType<BeetleActor>())
                 text.AppendLine("beetle " + beetle.name + ": " + Format(beetle.transform.position));
             foreach (var ball in UnityEngine.Object.FindObjectsOfType<DungBall>())
