@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading;
 using HarmonyLib;
 using Il2Cpp;
+using Il2CppHighlightPlus;
 using MelonLoader;
 using MelonLoader.Utils;
 using UnityEngine;
@@ -151,6 +152,8 @@ namespace Example
             Frame(() => EngineHost.SetMouseButton(0, false));
         }
 
+        public void Scroll(float delta) => Frame(() => EngineHost.SetMouseScroll(delta));
+
         public void Match(string map, float seconds)
         {
             if (SceneManager.GetActiveScene().name != map)
@@ -182,10 +185,34 @@ namespace Example
             if (camera != null) text.AppendLine("camera: " + Format(camera.transform.position) + ", " + camera.clearFlags + " " + camera.backgroundColor);
             Renderer[] renderers = UnityEngine.Object.FindObjectsOfType<Renderer>();
             text.AppendLine("renderers: " + renderers.Count(r => r.enabled) + " of " + renderers.Length + " on");
+            foreach (var label in UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Text>())
+                if (label.enabled) text.AppendLine("text " + label.name + ": \"" + label.text + "\" " + label.color);
             foreach (var beetle in UnityEngine.Object.FindObjectsOfType<BeetleActor>())
-                text.AppendLine("beetle " + beetle.name + ": " + Format(beetle.transform.position));
+                text.AppendLine("beetle " + beetle.name + ": " + Format(beetle.transform.position) + Cosmetics(beetle));
             foreach (var ball in UnityEngine.Object.FindObjectsOfType<DungBall>())
-                text.AppendLine("ball " + ball.name + ": " + Format(ball.transform.position));
+                text.AppendLine("ball " + ball.name + ": " + Format(ball.transform.position) + ", size " + ball.Size + (ball.MeshRenderer != null && !ball.MeshRenderer.enabled ? ", hidden" : ", shown"));
+            foreach (var goal in UnityEngine.Object.FindObjectsOfType<Goal>())
+                text.AppendLine("goal " + goal.name + ": net " + goal.net.material.color + (goal.effect != null && goal.effect.IsPlaying ? ", goal effect playing" : string.Empty));
+            SpectatorActor spectator = UnityEngine.Object.FindObjectOfType<SpectatorActor>();
+            if (spectator != null)
+                text.AppendLine(string.Format(CultureInfo.InvariantCulture, "free camera: locked on {0}, locked zoom {1:0.00}, move speed {2:0.00}",
+                    spectator._lockedTarget?.transform?.name ?? "nothing", spectator.LockedZoom, spectator.moveSpeed));
+            return text.ToString();
+        }
+
+        // What the beetle wears, and its outline when on.
+        private static string Cosmetics(BeetleActor beetle)
+        {
+            string Ids(Il2CppSystem.Collections.Generic.List<CosmeticDataSO> items) => items == null || items.Count == 0 ? "none" : string.Join("+", items.Select(c => c.Id));
+            var text = new StringBuilder();
+            if (beetle.skinController != null) text.Append(", skin " + Ids(beetle.skinController.Equipped));
+            BeetleHatController hats = beetle.GetComponentInChildren<BeetleHatController>(true);
+            if (hats != null) text.Append(", hats " + (hats._equippedIds.Count == 0 ? "none" : string.Join("+", hats._equippedIds)));
+            NetworkedBeetleWingTrailsController trails = beetle.GetComponentInChildren<NetworkedBeetleWingTrailsController>(true);
+            if (trails != null) text.Append(", wing trail " + Ids(trails.Equipped));
+            if (beetle.EquippedGoalEffectController != null) text.Append(", goal effect " + (beetle.EquippedGoalEffectController.SelectedGoalEffect?.Id ?? "none"));
+            HighlightEffect outline = beetle.EffectsController != null ? beetle.EffectsController._highlightEffect : null;
+            if (outline != null && outline.enabled && outline.highlighted) text.Append(", outline " + outline.outlineColor);
             return text.ToString();
         }
 
@@ -210,6 +237,7 @@ namespace Example
                 case "hold": Hold(Key(1), Number(2)); break;
                 case "text": Text(line.Substring(line.IndexOf("text", StringComparison.Ordinal) + 5)); break;
                 case "click": Click(Number(1), Number(2)); break;
+                case "scroll": Scroll(Number(1)); break;
                 case "drag": Drag(Number(1), Number(2), Number(3), Number(4)); break;
                 case "match": Match(words.Length > 1 ? words[1] : throw new ArgumentException("'match' needs a map"), Number(2)); break;
                 case "exit": Exit(); break;

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Il2Cpp;
+using Il2CppHighlightPlus;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Unity.Netcode;
 using UnityEngine;
@@ -13,9 +14,13 @@ namespace Example
     public sealed class GamePart
     {
         public static readonly string[] Scenes = { "MainMenu", "Map_Test", "Map_Arena" };
+        private TeamColourDataSO _teamColours;
+        private GoalEffectDataSO _defaultGoalEffect;
 
         public void CreateAssets()
         {
+            _teamColours = new TeamColourDataSO { blueColour = new Color(0.2f, 0.4f, 1f, 1f), redColour = new Color(1f, 0.3f, 0.2f, 1f) };
+            _defaultGoalEffect = new GoalEffectDataSO { Id = "goal_default", DisplayName = "Default" };
             var classes = new BeetleClassesSO();
             classes.BeetleClasses = new Il2CppReferenceArray<BeetleActor>(new[]
             {
@@ -54,17 +59,35 @@ namespace Example
             var hats = new CosmeticCategorySO { Type = CosmeticType.Hat, MaxEquipped = 3 };
             hats.Cosmetics.Add(new CosmeticDataSO { Id = "hat_top", DisplayName = "Top Hat" });
             hats.Cosmetics.Add(new CosmeticDataSO { Id = "hat_crown", DisplayName = "Crown" });
+            var trails = new CosmeticCategorySO { Type = CosmeticType.WingTrail };
+            trails.Cosmetics.Add(new CosmeticDataSO { Id = "trail_sparks", DisplayName = "Spark Trail" });
+            var goalEffects = new CosmeticCategorySO { Type = CosmeticType.GoalEffect };
+            goalEffects.Cosmetics.Add(new GoalEffectDataSO { Id = "goal_fireworks", DisplayName = "Fireworks" });
             cosmetics.CosmeticCategories[CosmeticType.Skin] = skins;
             cosmetics.CosmeticCategories[CosmeticType.Hat] = hats;
+            cosmetics.CosmeticCategories[CosmeticType.WingTrail] = trails;
+            cosmetics.CosmeticCategories[CosmeticType.GoalEffect] = goalEffects;
         }
 
-        private static BeetleActor CreateBeetlePrefab(string name, BeetleType type)
+        private BeetleActor CreateBeetlePrefab(string name, BeetleType type)
         {
             GameObject beetle = EngineHost.CreateAsset(name);
             beetle.AddComponent<NetworkObject>();
             BeetleActor actor = beetle.AddComponent<BeetleActor>();
             actor.ClassData = new BeetleClassDataSO { BeetleType = type };
             Child(beetle, "Model").AddComponent<MeshRenderer>();
+            // The parts that wear cosmetics and show the team outline.
+            BeetleEffectsController effects = beetle.AddComponent<BeetleEffectsController>();
+            effects.colourData = _teamColours;
+            effects.highlightProfileBlueSpectating = new HighlightProfile { outlineColor = _teamColours.blueColour };
+            effects.highlightProfileRedSpectating = new HighlightProfile { outlineColor = _teamColours.redColour };
+            effects._highlightEffect = Child(beetle, "Outline").AddComponent<HighlightEffect>();
+            effects._highlightEffect.enabled = false;
+            actor.EffectsController = effects;
+            actor.skinController = beetle.AddComponent<BeetleSkinController>();
+            actor.EquippedGoalEffectController = beetle.AddComponent<EquippedGoalEffectController>();
+            beetle.AddComponent<NetworkedBeetleWingTrailsController>().effectsController = effects;
+            Child(beetle, "Hats").AddComponent<BeetleHatController>();
             return actor;
         }
 
@@ -121,13 +144,17 @@ namespace Example
             new GameObject("Nametags").AddComponent<PlayerNametagsController>().cam = camera;
         }
 
-        private static void CreateGoal(GameObject map, TeamType team, Vector3 position)
+        private void CreateGoal(GameObject map, TeamType team, Vector3 position)
         {
             GameObject goalObject = Child(map, team + "Goal", position);
             Goal goal = goalObject.AddComponent<Goal>();
             goal.OwnerTeam = team;
+            goal.colourData = _teamColours;
             goal.net = goalObject.AddComponent<MeshRenderer>();
+            goal.net.sharedMaterial = new Material(Shader.Find("Net")) { name = "Net", color = _teamColours.GetTeamColour(team) };
             goal.effect = Child(goalObject, "GoalEffect").AddComponent<GoalEffectObject>();
+            goal.effect.defaultEffect = _defaultGoalEffect;
+            goal.triggerEventDispatcher = goalObject.AddComponent<TriggerEventDispatcher>();
             BoxCollider trigger = goalObject.AddComponent<BoxCollider>();
             trigger.isTrigger = true;
             trigger.size = new Vector3(8f, 4f, 2f);
@@ -186,12 +213,22 @@ namespace Example
                 Beetles[i].transform.rotation = Quaternion.Euler(0f, -angle * Mathf.Rad2Deg, 0f);
             }
             float half = Duration * 0.5f;
-            if (Ball != null && !_scored) Ball.transform.position = new Vector3(0f, 0.5f, Mathf.Lerp(0f, 25f, _elapsed / half));
+            // The blue player holds the ball until the goal; it grows as it rolls and is gold (size 5) before it.
+            if (Ball != null && !_scored)
+            {
+                Ball.transform.position = new Vector3(0f, 0.5f, Mathf.Lerp(0f, 25f, _elapsed / half));
+                Ball._currentSize.Value = Mathf.Min(Ball.Data.MaxSize, (int)(_elapsed / half * 8f));
+                Ball.BallHandlerNetworkObjId.Value = Beetles[0].GetComponent<NetworkObject>().NetworkObjectId;
+                Beetles[0].HasBall = true;
+            }
             if (!_scored && _elapsed >= half)
             {
                 _scored = true;
                 GameEvents.InvokeGoalScored(new GoalScoredData { ScoringTeam = TeamType.Blue, BallNetworkObjectId = Ball.GetComponent<NetworkObject>().NetworkObjectId, Position = Ball.transform.position });
                 Ball.transform.position = new Vector3(0f, 0.5f, 0f);
+                Ball._currentSize.Value = 0;
+                Ball.BallHandlerNetworkObjId.Value = 0UL;
+                Beetles[0].HasBall = false;
             }
             if (!_completed && _elapsed >= Duration)
             {

@@ -100,6 +100,9 @@ namespace UnityEngine
 
         public static void SetMousePosition(Vector2 screenPosBottomLeft) => Input.MousePosition = new Vector3(screenPosBottomLeft.x, screenPosBottomLeft.y, 0f);
 
+        // The mouse wheel turned by delta for this frame.
+        public static void SetMouseScroll(float delta) => Input.Scroll = delta;
+
         public static void SetMouseButton(int button, bool down)
         {
             if (down) Input.Press(KeyCode.Mouse0 + button); else Input.Release(KeyCode.Mouse0 + button);

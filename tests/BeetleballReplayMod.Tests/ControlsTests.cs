@@ -71,8 +71,7 @@ namespace BeetleballReplayMod.Tests
             _s.Run("key F", "frames 2");
             Assert.Contains("Recorded camera", _s.Screen());
 
-            _s.Run("key P", "key P", "frames 1");
-            string player = Playback.FocusName;
+            // Focusing the blue player, who holds the ball, moves focus to the ball.
             _s.Run("key P", "frames 60");
             Assert.Equal((ReplayCameraMode.Focus, "DungBall"), (Playback.CameraMode, Playback.FocusName));
             Assert.InRange(Vector3.Distance(Cam.transform.position, Ball.position), 4.5f, 5.5f);
@@ -87,7 +86,11 @@ namespace BeetleballReplayMod.Tests
             _s.Run("key N", "frames 2");
             Assert.True(Vector3.Angle(Cam.transform.forward, Ball.position - Cam.transform.position) < 1f);
             _s.Run("key N", "key O", "frames 1");
-            Assert.Equal(player, Playback.FocusName);
+            Assert.Equal("Player 1", Playback.FocusName);
+            _s.Run("key M", "frames 1");
+            Click("Disable auto ball switch: OFF");
+            _s.Run("key M", "key O", "frames 1");
+            Assert.Equal("You", Playback.FocusName);
 
             _s.Run("key F", "frames 1", "key F", "hold D 3");
             Assert.True(Vector3.Angle(Cam.transform.forward, Ball.position - Cam.transform.position) > 40f);
@@ -95,7 +98,7 @@ namespace BeetleballReplayMod.Tests
             Assert.True(Playback.SoftBallLock);
             Assert.True(Vector3.Angle(Cam.transform.forward, Ball.position - Cam.transform.position) < 10f);
             _s.Run("key B", "key J", "frames 1");
-            Assert.False(BallRenderer.enabled);
+            Assert.Equal((true, Ball.GetComponent<DungBall>().Size >= 5), (Playback.GoldBallsOnly, BallRenderer.enabled));
             _s.Run("key J", "frames 1");
             Assert.True(BallRenderer.enabled);
 
@@ -110,6 +113,10 @@ namespace BeetleballReplayMod.Tests
             z = Cam.transform.position.z;
             _s.Run("hold W 1");
             Assert.InRange(Cam.transform.position.z - z, 30f, 45f);
+            _s.Run("key M", "frames 1");
+            Click("Wheel: focus distance");
+            _s.Run("key M", "frames 1", "scroll -1");
+            Assert.Equal(4f / 1.18f, Playback.CameraMovementSpeed, 3);
 
             _s.Run("key M", "frames 1");
             Click("Pathing");
@@ -193,6 +200,9 @@ namespace BeetleballReplayMod.Tests
             foreach (var toggle in MoreToggles) Click(toggle.Off);
             Assert.All(MoreToggles, toggle => Assert.Contains("\"" + toggle.On + "\"", _s.Screen()));
             Assert.False(BallRenderer.enabled);
+            Assert.All(UnityEngine.Object.FindObjectsOfType<Il2CppHighlightPlus.HighlightEffect>(), outline => Assert.False(outline.enabled));
+            Goal blueGoal = UnityEngine.Object.FindObjectsOfType<Goal>().Single(g => g.OwnerTeam == TeamType.Blue);
+            Assert.Equal(blueGoal.colourData.redColour, blueGoal.net.material.color);
             Click("10 s");
             _s.Run("text \b\b4", "key Return", "frames 1");
             Assert.Equal(4f, Playback.InactiveGoldBallSeconds);
@@ -210,6 +220,7 @@ namespace BeetleballReplayMod.Tests
             Assert.Contains("Equipped   Top Hat", _s.Screen());
             ReplayEntityDescriptor ann = Playback.GetEditablePlayers()[0];
             Assert.Equal(("skin_stag_gold", "hat_top"), (ann.SkinId, ann.HatIds.Single()));
+            Assert.Equal("hat_top", Playback.GetEntityRoot(ann.ReplayId).GetComponentInChildren<BeetleHatController>()._equippedIds.Single());
 
             Click("Back");
             Click("Rapid change...");
@@ -219,6 +230,28 @@ namespace BeetleballReplayMod.Tests
             Click("STOP RAPID CHANGES");
             Assert.False(Playback.RapidCosmeticsEnabled);
             Assert.Equal("hat_top", ann.HatIds.Single());
+        }
+
+        [Fact]
+        public void GoldOnlyAndEarlyGoalFx_FollowBallSizeAndGoalTrigger()
+        {
+            PlayReplay();
+            _s.Run("key M", "frames 1");
+            Click("Gold balls only: OFF");
+            _s.Run("key M", "frames 1");
+            GoalEffectObject redGoalEffect = UnityEngine.Object.FindObjectsOfType<Goal>().Single(g => g.OwnerTeam == TeamType.Red).effect;
+            _s.WaitFor(() => Playback.CurrentTime >= 5.5f);
+            Assert.False(BallRenderer.enabled);
+            _s.WaitFor(() => Playback.CurrentTime >= 9.8f);
+            Assert.Equal((true, false), (BallRenderer.enabled, redGoalEffect.IsPlaying));
+            _s.WaitFor(() => Playback.CurrentTime >= 10.1f);
+            Assert.True(redGoalEffect.IsPlaying);
+
+            _s.Run("key M", "frames 1");
+            Click("Experimental early goal FX: OFF");
+            _s.Run("key M", "key LeftArrow");
+            _s.WaitFor(() => Playback.CurrentTime >= 9.8f);
+            Assert.True(redGoalEffect.IsPlaying);
         }
 
         [Fact]

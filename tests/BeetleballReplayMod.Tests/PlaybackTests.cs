@@ -104,6 +104,7 @@ namespace BeetleballReplayMod.Tests
             Assert.Equal(FromFrame(Playback.CurrentFrame), Shown());
             Assert.True(Splash().gameObject.activeSelf);
             Assert.Equal("BLUE GOAL!", Splash().GetComponent<UnityEngine.UI.Text>().text);
+            Assert.Contains("text ReplayGoalSplash: \"BLUE GOAL!\"", _s.Screen());
 
             _s.Run("frames 200");
             Assert.False(Splash().gameObject.activeSelf);
