@@ -203,13 +203,13 @@ namespace Example
         // What the beetle wears, and its outline when on.
         private static string Cosmetics(BeetleActor beetle)
         {
-            string Ids(Il2CppSystem.Collections.Generic.List<CosmeticDataSO> items) => items == null || items.Count == 0 ? "none" : string.Join("+", items.Select(c => c.Id));
+            string Ids(System.Collections.Generic.IEnumerable<string> ids) => ids.Any() ? string.Join("+", ids) : "none";
             var text = new StringBuilder();
-            if (beetle.skinController != null) text.Append(", skin " + Ids(beetle.skinController.Equipped));
+            if (beetle.skinController != null) text.Append(", skin " + Ids(beetle.skinController.Equipped.Select(c => c.Id)));
             BeetleHatController hats = beetle.GetComponentInChildren<BeetleHatController>(true);
-            if (hats != null) text.Append(", hats " + (hats._equippedIds.Count == 0 ? "none" : string.Join("+", hats._equippedIds)));
+            if (hats != null) text.Append(", hats " + Ids(hats._equippedIds));
             NetworkedBeetleWingTrailsController trails = beetle.GetComponentInChildren<NetworkedBeetleWingTrailsController>(true);
-            if (trails != null) text.Append(", wing trail " + Ids(trails.Equipped));
+            if (trails != null) text.Append(", wing trail " + Ids(trails.Equipped.Select(c => c.Id)));
             if (beetle.EquippedGoalEffectController != null) text.Append(", goal effect " + (beetle.EquippedGoalEffectController.SelectedGoalEffect?.Id ?? "none"));
             HighlightEffect outline = beetle.EffectsController != null ? beetle.EffectsController._highlightEffect : null;
             if (outline != null && outline.enabled && outline.highlighted) text.Append(", outline " + outline.outlineColor);
