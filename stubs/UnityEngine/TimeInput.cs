@@ -65,10 +65,13 @@ namespace UnityEngine
             throw new ArgumentException("Input Axis " + axisName + " is not setup.");
         }
 
+        // A Backspace press also types '\b' that frame, as the engine hands it to inputString.
         internal static void Press(KeyCode key)
         {
             ReleaseNextFrame.Remove(key);
-            if (Held.Add(key)) Down.Add(key);
+            if (!Held.Add(key)) return;
+            Down.Add(key);
+            if (key == KeyCode.Backspace) Typed += "\b";
         }
 
         internal static void Release(KeyCode key)

@@ -209,7 +209,7 @@ namespace BeetleballReplayMod.Tests
 
             Click("Player names...");
             Click("You");
-            _s.Run("text \b\b\bAnn", "key Return", "frames 1");
+            _s.Run("key Backspace", "key Backspace", "key Backspace", "text Ann", "key Return", "frames 1");
             Click("Back");
             Assert.Equal(new[] { "[Cyborg] Player 1", "[Stag] Ann" }, Nametags());
 
