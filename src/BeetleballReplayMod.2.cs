@@ -333,14 +333,14 @@ internal static class ReplayNativePauseMenuPatch
     }
 
     /// <summary>
-    /// Runs only when the native toggle actually ran, because a false Prefix makes Harmony skip
-    /// both the original and this Postfix.
+    /// Harmony runs this Postfix even when a false Prefix skipped the original, so it notifies
+    /// only when the native toggle actually ran.
     /// </summary>
-    private static void Postfix()
+    private static void Postfix(bool __runOriginal)
     {
         try
         {
-            BeetleballReplayMod.Instance?.NotifyNativePauseMenuToggled();
+            if (__runOriginal) BeetleballReplayMod.Instance?.NotifyNativePauseMenuToggled();
         }
         catch
         {

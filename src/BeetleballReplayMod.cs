@@ -379,6 +379,8 @@ namespace BeetleballReplayMod
         public override void OnApplicationQuit()
         {
             if (_recorder != null && _recorder.IsRecording) StopRecordingAndSave(synchronous: true);
+            // Saves still compressing in the background are finished before the game exits.
+            foreach (SaveJob job in _saveJobs) try { job.Task.Wait(); } catch (AggregateException) { }
         }
 
         internal void NotifyMatchInitialized(MatchStateController controller)
@@ -440,7 +442,7 @@ namespace BeetleballReplayMod
             _sampleRate.Value = rate;
             _preferences.SaveToFile(false);
             // A recorder in use keeps its rate. The new rate applies from the next recorder, which
-            // is built only when idle.
+            // is built only when idle: here, or when the recording stops.
             if (!_recorder.IsRecording)
                 _recorder = new ReplayRecorder(rate);
         }
@@ -522,6 +524,7 @@ namespace BeetleballReplayMod
             // is needed to suppress re-recording.
             string sceneName = _recorder != null && _recorder.Data != null ? _recorder.Data.MapScene : string.Empty;
             ReplayData data = _recorder.Finish();
+            if (data != null && data.SampleRate != _sampleRate.Value) _recorder = new ReplayRecorder(_sampleRate.Value);
             if (!string.IsNullOrEmpty(sceneName)) _recordingSuppressedScene = sceneName;
             _finishRecordingAt = -1f;
             _missingControllerSince = -1f;

@@ -433,9 +433,9 @@ internal sealed class ChromaKeyController
                     continue;
                 }
 
-                // This matches on the managed wrapper type name, so it depends on the interop
-                // class names.
-                var name = behaviour.GetType().Name;
+                // The wrapper from the cast is a plain Behaviour, so the name is the IL2CPP class
+                // name of the object itself.
+                var name = behaviour.GetIl2CppType().Name;
                 var isOutline = name.IndexOf("Highlight", System.StringComparison.OrdinalIgnoreCase) >= 0 ||
                                 name.IndexOf("Outline", System.StringComparison.OrdinalIgnoreCase) >= 0;
 

@@ -352,8 +352,8 @@ internal static class ReplayBookmarkStore
         }
 
         // Refuses to overwrite an existing replay; File.Move would otherwise throw with a less
-        // specific message.
-        if (File.Exists(destination))
+        // specific message. A name that differs only in case may be this same file.
+        if (File.Exists(destination) && !string.Equals(replayPath, destination, StringComparison.OrdinalIgnoreCase))
         {
             throw new IOException("Replay filename already exists: " + destination);
         }

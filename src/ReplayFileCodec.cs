@@ -241,6 +241,10 @@ namespace BeetleballReplayMod
                         }
                     }
                 }
+                // From version 9 the header list is the one RewriteMetadata keeps current, so a
+                // payload bookmark event that it no longer holds was removed and is dropped.
+                if (summary.FormatVersion >= 9)
+                    data.Events.RemoveAll(e => e.Kind == ReplayEventKind.Bookmark && !summary.Bookmarks.Exists(t => Math.Abs(t - e.Time) <= 0.02f));
                 // Header bookmarks are merged into the event list. A header bookmark within 0.02 s
                 // of an existing bookmark event is not added twice. For example, 12.000 and 12.015
                 // count as the same bookmark.
@@ -708,7 +712,8 @@ namespace BeetleballReplayMod
                     writer.Write(s.Assists);
                     writer.Write(s.Saves);
                     writer.Write(s.Disrupts);
-                    writer.Write(s.PingMs);
+                    if (data.FormatVersion >= 3)
+                        writer.Write(s.PingMs);
                     if (data.FormatVersion >= 5)
                     {
                         writer.Write((uint)s.ExtendedFlags);

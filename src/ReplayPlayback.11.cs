@@ -92,9 +92,9 @@ internal sealed partial class ReplayPlayback
                     line.numCornerVertices = template.numCornerVertices;
                     line.numCapVertices = template.numCapVertices;
                 }
-                // With no template, or one with zero width, the line gets explicit tapered widths
-                // so it stays visible.
-                if (line.widthMultiplier <= 0.0001f)
+                // With no template (the first line found may be the new line itself), or one with
+                // zero width, the line gets explicit tapered widths so it stays visible.
+                if (template == null || template == line || line.widthMultiplier <= 0.0001f)
                 {
                     line.startWidth = 0.045f;
                     line.endWidth = 0.018f;

@@ -193,8 +193,10 @@ namespace BeetleballReplayMod
             _focusIndex = -1;
             _ballHardLock = false;
             _softBallLock = false;
+            // A failed activation falls back to the recorded camera, as the free camera toggle does.
             if (!ActivateNativeSpectator(position, rotation))
             {
+                EnterRecordedCamera();
                 return false;
             }
 
@@ -390,9 +392,9 @@ namespace BeetleballReplayMod
                         : string.Empty;
                 }
             }
-            // The include flags are passed through so a disabled category is left untouched rather
-            // than cleared by a null id.
-            ApplyRapidCosmetics(skinId, hatId, _rapidCosmeticsIncludeSkins, _rapidCosmeticsIncludeHats);
+            // A category with no id chosen (disabled, or with nothing cached) is left untouched
+            // rather than cleared by a null id.
+            ApplyRapidCosmetics(skinId, hatId, skinId != null, hatId != null);
         }
 
         private void RestoreRapidCosmetics()

@@ -87,12 +87,12 @@ internal sealed partial class ReplayPlayback {
     }
 
     private PlaybackEntity EnsurePlaybackEntity(int replayId, bool refreshChroma = true) {
-        // A cached entry whose Root has been destroyed counts as missing. It is dropped and
-        // rebuilt from the descriptor rather than returned with a dead root.
+        // A cached entry whose Root has been destroyed counts as missing. It is released, dropped
+        // and rebuilt from the descriptor rather than returned with a dead root.
         if (_entities.TryGetValue(replayId, out PlaybackEntity existing) && existing.Root != null) return existing;
         // Returns null for an id that is not in the catalogue. Nothing is created for it.
         if (!_descriptorsByReplayId.TryGetValue(replayId, out ReplayEntityDescriptor descriptor)) return null;
-        if (existing != null) _entities.Remove(replayId);
+        if (existing != null) { ReleasePlaybackEntity(existing); _entities.Remove(replayId); }
 
         GameObject root = null;
         var owns = false;

@@ -102,7 +102,7 @@ internal sealed partial class ReplayPlayback
                         continue;
                     }
 
-                    string typeName = components[index].GetType().FullName ?? components[index].GetType().Name;
+                    string typeName = components[index].GetIl2CppType().FullName ?? components[index].GetIl2CppType().Name;
                     if (typeName.IndexOf("CinemachineBrain", StringComparison.OrdinalIgnoreCase) >= 0 ||
                         typeName.IndexOf("CinemachineCamera", StringComparison.OrdinalIgnoreCase) >= 0)
                     {

@@ -734,7 +734,7 @@ namespace BeetleballReplayMod
                         (state.ExtendedFlags & ReplayExtendedFlags.CyborgLaser) != 0;
                     bool showScope = scopeAiming;
                     bool firstPersonSpectator = IsRecordedLocalEntity(entity.Descriptor) &&
-                        CameraMode == ReplayCameraMode.Recorded;
+                        CameraMode == ReplayCameraMode.Recorded && !_recordedFreeLook;
                     // The scope, scope aim line and hidden model apply only in the recorded
                     // first-person view. Other cameras see the beetle unscoped.
                     bool firstPersonScope = firstPersonSpectator && showScope;

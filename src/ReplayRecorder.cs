@@ -1325,7 +1325,9 @@ namespace BeetleballReplayMod
             // copies them from the descriptor.
             RefreshPlayerStats();
 
-            foreach (TrackedEntity tracked in _trackedByInstance.Values)
+            // A copy is walked, because a capture may start tracking an entity it refers to (a
+            // weevil's vacuum target), which adds to the dictionary.
+            foreach (TrackedEntity tracked in new List<TrackedEntity>(_trackedByInstance.Values))
             {
                 try
                 {

@@ -5,11 +5,19 @@ using System.Collections.Generic;
 
 namespace Il2CppSystem
 {
+    public partial class Object
+    {
+        // The object's own class, whatever wrapper type the reference has.
+        public Type GetIl2CppType() => new Type(GetType());
+    }
+
     public partial class Type
     {
         public Type(System.Type systemType) { SystemType = systemType; }
 
         public System.Type SystemType { get; }
+        public string Name => SystemType.Name;
+        public string FullName => SystemType.FullName;
     }
 
     public partial struct Nullable<T>

@@ -114,11 +114,15 @@ namespace BeetleballReplayMod.Tests
             string back = ReplayBookmarkStore.SetStarred(starred, false);
             Assert.Equal(path, back);
             Assert.False(ReplayBookmarkStore.IsStarred(back));
+
+            ReplayFileCodec.RewriteMetadata(back, false, Array.Empty<float>());
+            Assert.DoesNotContain(ReplayFileCodec.Read(back).Events, e => e.Kind == ReplayEventKind.Bookmark);
         }
 
         [Theory]
         [InlineData(14)]
         [InlineData(6)]
+        [InlineData(2)]
         public void MigrateLegacyFiles_FoldsSidecarsIntoTheFileAndDeletesThem(int version)
         {
             ReplayData data = Replay(version);

@@ -58,7 +58,7 @@ namespace BeetleballReplayMod.Tests
         }
 
         [Fact]
-        public void RecordingUnderASecond_IsNotSaved_QuitDuringAMatchSavesIt()
+        public void RecordingUnderASecond_IsNotSaved_QuitDuringAMatchSavesIt_QuitWaitsForABackgroundSave()
         {
             using var session = new HostSession();
             session.Run("match Map_Test 20", "frames 30", "exit", "frames 60");
@@ -71,6 +71,12 @@ namespace BeetleballReplayMod.Tests
             ReplayData data = ReplayFileCodec.Read(path);
             Assert.Equal((0, 0), (data.FinalBlueScore, data.FinalRedScore));
             Assert.InRange(data.Duration, 2.8f, 3.1f);
+
+            session.Run("match Map_Test 5");
+            session.WaitFor(() => session.Output.Contains("compressing replay in the background"));
+            session.Run("quit");
+            Assert.Equal(2, Directory.GetFiles(session.ReplayFolder, "*.bbr").Length);
+            Assert.Empty(Directory.GetFiles(session.ReplayFolder, "*.writing"));
         }
 
         [Fact]
