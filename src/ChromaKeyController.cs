@@ -317,7 +317,7 @@ internal sealed class ChromaKeyController
             return 0;
         }
 
-        Transform? existingVariant = null;
+        Transform? outermostPyramid = null;
         var isSurroundings = false;
         for (var current = transform; current != null; current = current.parent)
         {
@@ -329,11 +329,11 @@ internal sealed class ChromaKeyController
 
             if (name.IndexOf("pyramid", System.StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                existingVariant = current;
+                outermostPyramid = current;
             }
         }
 
-        if (existingVariant == null)
+        if (outermostPyramid == null)
         {
             return 0;
         }
@@ -344,7 +344,7 @@ internal sealed class ChromaKeyController
             return -1;
         }
 
-        var rootName = existingVariant.name ?? string.Empty;
+        var rootName = outermostPyramid.name ?? string.Empty;
         if (rootName.Equals("Goal_Pyramid", System.StringComparison.OrdinalIgnoreCase) ||
             rootName.Equals("Goal_Pyramid_1", System.StringComparison.OrdinalIgnoreCase))
         {
@@ -359,7 +359,7 @@ internal sealed class ChromaKeyController
 
         if (rootName.StartsWith("Goal_Pyramid", System.StringComparison.OrdinalIgnoreCase))
         {
-            var scale = existingVariant.localScale;
+            var scale = outermostPyramid.localScale;
             var maximumScaleMagnitude = Mathf.Max(
                 Mathf.Abs(scale.x),
                 Mathf.Max(Mathf.Abs(scale.y), Mathf.Abs(scale.z)));

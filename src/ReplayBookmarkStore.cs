@@ -285,7 +285,7 @@ internal static class ReplayBookmarkStore
         }
 
         ReplayData data = ReplayFileCodec.Read(replayPath);
-        data.FormatVersion = 14;
+        data.FormatVersion = ReplayData.CurrentFormatVersion;
         data.Starred = starred;
         AddMarkers(data, markers);
         ReplayFileCodec.Rewrite(replayPath, data);

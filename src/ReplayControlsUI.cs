@@ -467,17 +467,16 @@ internal sealed class ReplayControlsUI
         y += 42f;
         DrawCameraMovementSpeedRow(panel, y);
         y += 42f;
-        // A three-column row with two 6 px gaps. This value is a third of the width, even though
-        // it is named half.
-        float wideHalf = (panel.width - 84f - 12f) / 3f;
-        if (GUI.Button(new Rect(leftX, y, wideHalf, 34f), _playback.ScrollWheelControlsCameraSpeed ? "Wheel: camera speed" : "Wheel: focus distance", ToggleStyle(_playback.ScrollWheelControlsCameraSpeed)))
+        // A three-column row with two 6 px gaps; each column is a third of the width.
+        float columnWidth = (panel.width - 84f - 12f) / 3f;
+        if (GUI.Button(new Rect(leftX, y, columnWidth, 34f), _playback.ScrollWheelControlsCameraSpeed ? "Wheel: camera speed" : "Wheel: focus distance", ToggleStyle(_playback.ScrollWheelControlsCameraSpeed)))
             _playback.ToggleScrollWheelCameraSpeed();
-        if (GUI.Button(new Rect(leftX + wideHalf + 6f, y, wideHalf, 34f), "Smoothing...", _buttonStyle))
+        if (GUI.Button(new Rect(leftX + columnWidth + 6f, y, columnWidth, 34f), "Smoothing...", _buttonStyle))
         {
             _showSmoothing = true;
             CancelOtherTextEditing();
         }
-        if (GUI.Button(new Rect(leftX + (wideHalf + 6f) * 2f, y, wideHalf, 34f), "Pathing (beta)...", _playback.CameraPathRunning ? _toggleOnStyle : _buttonStyle))
+        if (GUI.Button(new Rect(leftX + (columnWidth + 6f) * 2f, y, columnWidth, 34f), "Pathing (beta)...", _playback.CameraPathRunning ? _toggleOnStyle : _buttonStyle))
         {
             _showCameraPathing = true;
             CancelOtherTextEditing();
@@ -486,7 +485,7 @@ internal sealed class ReplayControlsUI
         y += 40f;
         GUI.Label(new Rect(leftX, y, panel.width - 84f, 24f), "PLAYER EDITING", _labelStyle);
         y += 28f;
-        if (GUI.Button(new Rect(leftX, y, wideHalf, 34f), "Player names...", _buttonStyle))
+        if (GUI.Button(new Rect(leftX, y, columnWidth, 34f), "Player names...", _buttonStyle))
         {
             // Unlike the other sub-page buttons, this keeps any in-progress path or name edit and
             // clears only the speed and seconds edits.
@@ -494,7 +493,7 @@ internal sealed class ReplayControlsUI
             _editingInactiveSeconds = false;
             _editingCustomSpeed = false;
         }
-        if (GUI.Button(new Rect(leftX + wideHalf + 6f, y, wideHalf, 34f), "Cosmetics...", _buttonStyle))
+        if (GUI.Button(new Rect(leftX + columnWidth + 6f, y, columnWidth, 34f), "Cosmetics...", _buttonStyle))
         {
             _showCosmetics = true;
             // The page is reset and the cache cleared so the cosmetics page reloads its options on
@@ -503,7 +502,7 @@ internal sealed class ReplayControlsUI
             _cachedCosmeticPlayer = null;
             CancelOtherTextEditing();
         }
-        if (GUI.Button(new Rect(leftX + (wideHalf + 6f) * 2f, y, wideHalf, 34f), "Rapid change...", _buttonStyle))
+        if (GUI.Button(new Rect(leftX + (columnWidth + 6f) * 2f, y, columnWidth, 34f), "Rapid change...", _buttonStyle))
         {
             _showRapidCosmetics = true;
             _rapidCosmeticPlayerIndex = 0;
@@ -646,10 +645,9 @@ internal sealed class ReplayControlsUI
         GUI.Label(new Rect(panel.x + 55f, y, 132f, 32f), "Replay FOV", _labelStyle);
         Rect track = new Rect(panel.x + 190f, y + 11f, 238f, 10f);
         GUI.Box(track, string.Empty, _trackStyle);
-        float value = _playback.ReplayFov;
         // The FOV slider spans 40 to 140 degrees. Dragging sets a whole-degree value, for example
         // a 0.5 fraction gives 90.
-        float fraction = Mathf.InverseLerp(40f, 140f, value);
+        float fraction = Mathf.InverseLerp(40f, 140f, _playback.ReplayFov);
         GUI.Box(new Rect(track.x, track.y, Mathf.Max(2f, track.width * fraction), track.height),
             string.Empty, _fillStyle);
         GUI.Box(new Rect(track.x + fraction * track.width - 7f, track.y - 4f, 14f, 18f),
@@ -1284,9 +1282,9 @@ internal sealed class ReplayControlsUI
 
     private void DrawTimelineAndControls()
     {
-        const float Width = 1180f;
+        const float MaxWidth = 1180f;
         // The bar is at most 1180 px wide with a 16 px margin on each side on narrow screens.
-        float width = Mathf.Min(Width, Screen.width - 32f);
+        float width = Mathf.Min(MaxWidth, Screen.width - 32f);
         float panelY = Screen.height - 78f - 116f;
         Rect panel = new Rect((Screen.width - width) * 0.5f, panelY, width, 178f);
         DrawPanel(panel);

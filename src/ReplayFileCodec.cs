@@ -384,7 +384,7 @@ namespace BeetleballReplayMod
         {
             // Only format versions 2 through 14 are accepted. The count limits also bound the
             // capacity allocations made before the payload is read.
-            if (summary.FormatVersion < 2 || summary.FormatVersion > 14)
+            if (summary.FormatVersion < 2 || summary.FormatVersion > ReplayData.CurrentFormatVersion)
                 throw new InvalidDataException("Unsupported replay format version " + summary.FormatVersion + ".");
             if (summary.FrameCount < 0 || summary.FrameCount > MaxFrames)
                 throw new InvalidDataException("Invalid replay frame count.");
@@ -911,7 +911,7 @@ namespace BeetleballReplayMod
                     frame.Camera = camera;
                 }
                 int stateCount = reader.ReadInt32();
-                if (stateCount < 0 || stateCount > MaxEntities)
+                if (stateCount < 0 || stateCount > MaxStatesPerFrame)
                     throw new InvalidDataException("Invalid entity state count.");
                 frame.Entities.Capacity = stateCount;
                 for (int j = 0; j < stateCount; j++)

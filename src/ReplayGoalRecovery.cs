@@ -21,23 +21,23 @@ namespace BeetleballReplayMod
                 return 0;
 
             int recovered = 0;
-            // Despite the name, these hold the previous frame's score once the loop has run one
-            // step, so each rise is compared against the frame just before it.
-            int firstObservedBlue = data.Frames[0].BlueScore;
-            int firstObservedRed = data.Frames[0].RedScore;
+            // These hold the previous frame's score, so each rise is compared against the frame
+            // just before it.
+            int previousBlue = data.Frames[0].BlueScore;
+            int previousRed = data.Frames[0].RedScore;
 
             for (int i = 1; i < data.Frames.Count; i++)
             {
                 var frame = data.Frames[i];
                 // Any increase counts as one goal, so a jump of two between frames still adds a
                 // single event.
-                if (frame.BlueScore > firstObservedBlue && !HasNearbyGoal(data, frame.Time, TeamType.Blue))
+                if (frame.BlueScore > previousBlue && !HasNearbyGoal(data, frame.Time, TeamType.Blue))
                 {
                     data.Events.Add(CreateRecoveredGoal(data, frame, TeamType.Blue));
                     recovered++;
                 }
 
-                if (frame.RedScore > firstObservedRed && !HasNearbyGoal(data, frame.Time, TeamType.Red))
+                if (frame.RedScore > previousRed && !HasNearbyGoal(data, frame.Time, TeamType.Red))
                 {
                     data.Events.Add(CreateRecoveredGoal(data, frame, TeamType.Red));
                     recovered++;
@@ -45,8 +45,8 @@ namespace BeetleballReplayMod
 
                 // Updated after both checks so a score drop, such as a reset, becomes the new
                 // baseline instead of hiding later goals.
-                firstObservedBlue = frame.BlueScore;
-                firstObservedRed = frame.RedScore;
+                previousBlue = frame.BlueScore;
+                previousRed = frame.RedScore;
             }
 
             // Recovered goals are appended at the end, so the list is re-sorted by time to keep

@@ -25,7 +25,7 @@ namespace BeetleballReplayMod
             // The beetle is hidden only when the replay follows the recorded camera outside free
             // look, the player setting asks for translucency, and the recorded frame shows ball
             // aiming.
-            bool shouldHideBeetle = (byte)CameraMode == (byte)ReplayCameraMode.Recorded &&
+            bool shouldHideBeetle = CameraMode == ReplayCameraMode.Recorded &&
                                     !_recordedFreeLook &&
                                     SavedSettings.TranslucentBalls &&
                                     (state.Flags & ReplayEntityFlags.AimingBall) != 0;

@@ -758,78 +758,78 @@ internal sealed partial class ReplayPlayback
         }
 
         _staleEntityIds.Clear();
-        int liveBallFocusIndex = -1;
+        int replacementBallReplayId = -1;
         // Stale ids are collected and removed after the loop, because removing from _entities
         // while enumerating its Values would throw.
-        foreach (PlaybackEntity pair in _entities.Values)
+        foreach (PlaybackEntity entity in _entities.Values)
         {
             // A destroyed root leaves a stale entry behind.
-            if (pair.Root == null)
+            if (entity.Root == null)
             {
-                _staleEntityIds.Add(pair.Descriptor.ReplayId);
+                _staleEntityIds.Add(entity.Descriptor.ReplayId);
                 continue;
             }
-            if (!_statesA.TryGetValue(pair.Descriptor.ReplayId, out ReplayEntityState aState))
+            if (!_statesA.TryGetValue(entity.Descriptor.ReplayId, out ReplayEntityState aState))
             {
                 // Entities missing from this sample are hidden; owned copies
                 // are released on a seek or once they stay absent long enough.
-                StopEntityLoopingSounds(pair);
-                ResetExtendedVisualState(pair);
-                if (pair.Descriptor.Kind != ReplayEntityKind.Goal && pair.Root.activeSelf)
+                StopEntityLoopingSounds(entity);
+                ResetExtendedVisualState(entity);
+                if (entity.Descriptor.Kind != ReplayEntityKind.Goal && entity.Root.activeSelf)
                 {
-                    pair.Root.SetActive(false);
+                    entity.Root.SetActive(false);
                 }
 
-                pair.AbsentFrames++;
+                entity.AbsentFrames++;
                 // Absence grace period of one second of samples, with at least 5 frames. At a 30
                 // Hz sample rate, an owned entity is released after 30 missing samples.
                 int staleFrames = Mathf.Max(5, _data.SampleRate);
                 // The entity the focus camera follows is never released here, so the camera keeps
                 // its target while it is briefly absent.
-                bool followedEntityStillPresent = CameraMode == ReplayCameraMode.Focus &&
+                bool isFollowedEntity = CameraMode == ReplayCameraMode.Focus &&
                     _focusIndex >= 0 &&
                     _focusIndex < _focusEntityIds.Count &&
-                    _focusEntityIds[_focusIndex] == pair.Descriptor.ReplayId;
-                if (followedEntityStillPresent && !_focusAnchorFrozenAfterGoal &&
-                    pair.Descriptor.Kind == ReplayEntityKind.Ball)
+                    _focusEntityIds[_focusIndex] == entity.Descriptor.ReplayId;
+                if (isFollowedEntity && !_focusAnchorFrozenAfterGoal &&
+                    entity.Descriptor.Kind == ReplayEntityKind.Ball)
                 {
-                    liveBallFocusIndex = FindReplacementBall(pair);
+                    replacementBallReplayId = FindReplacementBall(entity);
                 }
                 // Goals and roots this class does not own are only hidden, never released. A seek
                 // releases absent owned entities at once, because the absence count no longer
                 // matches the playback position.
-                if (pair.Descriptor.Kind != ReplayEntityKind.Goal && pair.OwnsRoot &&
-                    !followedEntityStillPresent && (seeking || pair.AbsentFrames >= staleFrames))
+                if (entity.Descriptor.Kind != ReplayEntityKind.Goal && entity.OwnsRoot &&
+                    !isFollowedEntity && (seeking || entity.AbsentFrames >= staleFrames))
                 {
-                    ReleasePlaybackEntity(pair);
-                    _staleEntityIds.Add(pair.Descriptor.ReplayId);
+                    ReleasePlaybackEntity(entity);
+                    _staleEntityIds.Add(entity.Descriptor.ReplayId);
                 }
 
                 continue;
             }
             try
             {
-                pair.AbsentFrames = 0;
-                if (!pair.Root.activeSelf)
+                entity.AbsentFrames = 0;
+                if (!entity.Root.activeSelf)
                 {
-                    pair.Root.SetActive(true);
+                    entity.Root.SetActive(true);
                 }
-                if (seeking && pair.Descriptor.Kind == ReplayEntityKind.Ball)
+                if (seeking && entity.Descriptor.Kind == ReplayEntityKind.Ball)
                 {
                     // A seek forces the recorded ball size to be applied again.
-                    pair.LastBallSize = -1;
+                    entity.LastBallSize = -1;
                 }
-                if (_statesB.TryGetValue(pair.Descriptor.ReplayId, out ReplayEntityState bState))
+                if (_statesB.TryGetValue(entity.Descriptor.ReplayId, out ReplayEntityState bState))
                 {
-                    _statesPrevious.TryGetValue(pair.Descriptor.ReplayId, out ReplayEntityState previous);
-                    _statesNext.TryGetValue(pair.Descriptor.ReplayId, out ReplayEntityState next);
-                    ApplyEntity(pair, aState, bState, previous, next, alpha, span);
+                    _statesPrevious.TryGetValue(entity.Descriptor.ReplayId, out ReplayEntityState previous);
+                    _statesNext.TryGetValue(entity.Descriptor.ReplayId, out ReplayEntityState next);
+                    ApplyEntity(entity, aState, bState, previous, next, alpha, span);
                 }
                 else
                 {
                     // With no state in sample b, the entity is held at sample a with alpha 0
                     // instead of blending toward a missing state.
-                    ApplyEntity(pair, aState, aState, aState, aState, 0f, span);
+                    ApplyEntity(entity, aState, aState, aState, aState, 0f, span);
                 }
 
                 // The extended flags exist only in format version 5 and later. Older recordings
@@ -838,35 +838,35 @@ internal sealed partial class ReplayPlayback
                     (aState.ExtendedFlags & ReplayExtendedFlags.BallRolling) != 0;
 
                 // The recorded rolling flag drives the transient effects.
-                SuppressTransientEffects(pair, isRolling);
+                SuppressTransientEffects(entity, isRolling);
 
                 if (_data.FormatVersion >= 5)
                 {
                     ReplayEntityState extendedEnd = _statesB.TryGetValue(
-                        pair.Descriptor.ReplayId,
+                        entity.Descriptor.ReplayId,
                         out ReplayEntityState state) ? state : aState;
-                    ApplyExtendedVisualState(pair, aState, extendedEnd, alpha);
+                    ApplyExtendedVisualState(entity, aState, extendedEnd, alpha);
                 }
 
-                if (pair.Descriptor.Kind == ReplayEntityKind.Ball)
+                if (entity.Descriptor.Kind == ReplayEntityKind.Ball)
                 {
                     // Ball size 5 and up counts as gold here. The gold-only filter hides smaller
                     // balls, and the activity filter only ever hides gold ones.
                     bool hiddenByGoldFilter = _goldBallsOnly && aState.BallSize < 5;
                     bool hiddenByActivityFilter = _hideInactiveGoldBalls &&
                         aState.BallSize >= 5 &&
-                        IsGoldBallInactive(pair.Descriptor.ReplayId, time);
-                    SetBallHiddenByFilter(pair, hiddenByGoldFilter || hiddenByActivityFilter);
+                        IsGoldBallInactive(entity.Descriptor.ReplayId, time);
+                    SetBallHiddenByFilter(entity, hiddenByGoldFilter || hiddenByActivityFilter);
                 }
             }
             catch (Exception exception)
             {
                 // One damaged source object must not make the rest of the
                 // recording stutter or stop rendering.
-                if (_reportedEntityErrors.Add(pair.Descriptor.ReplayId))
+                if (_reportedEntityErrors.Add(entity.Descriptor.ReplayId))
                 {
                     MelonLoader.MelonLogger.Warning(
-                        "Skipped malformed replay state for " + pair.Descriptor.Name +
+                        "Skipped malformed replay state for " + entity.Descriptor.Name +
                         ": " + exception.Message);
                 }
             }
@@ -884,9 +884,9 @@ internal sealed partial class ReplayPlayback
 
         // Focus moves to the replacement ball only after the stale entries are removed, so the new
         // focus target comes from the cleaned-up entity set.
-        if (liveBallFocusIndex >= 0)
+        if (replacementBallReplayId >= 0)
         {
-            FocusReplayEntity(liveBallFocusIndex);
+            FocusReplayEntity(replacementBallReplayId);
         }
 
         if (CameraMode == ReplayCameraMode.Recorded && !_recordedFreeLook &&

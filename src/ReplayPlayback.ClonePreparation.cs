@@ -45,8 +45,8 @@ namespace BeetleballReplayMod
         {
             if (child == null)
                 return null;
-            NetworkObject fishNet = child.GetComponentInParent<NetworkObject>(true);
-            return fishNet != null ? fishNet.gameObject : child;
+            NetworkObject networkObject = child.GetComponentInParent<NetworkObject>(true);
+            return networkObject != null ? networkObject.gameObject : child;
         }
 
         /// <summary>
@@ -272,7 +272,7 @@ namespace BeetleballReplayMod
                 controller = GetRuntimeMember(weevil, "Vacuum", "vacuum");
                 entity.WeevilVacuumController = controller;
             }
-            object target = controller != null ? controller : (object)weevil;
+            object target = controller != null ? controller : weevil;
             UnityEngine.VFX.VisualEffect effect = GetRuntimeMember(target, "_vacuumEffect", "VacuumEffect")
                 as UnityEngine.VFX.VisualEffect;
 

@@ -71,7 +71,7 @@ internal sealed partial class ReplayPlayback {
         }
     }
 
-    private void CreatePlaybackEntities() {
+    private void BuildEntityCatalogue() {
         // Only the catalogue is built here. Entities are created lazily by EnsurePlaybackEntity
         // while they are present.
         _entities.Clear();

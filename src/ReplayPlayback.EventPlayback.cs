@@ -294,11 +294,11 @@ namespace BeetleballReplayMod
                 entity.HiddenBallRendererStates.Clear();
                 try
                 {
-                    Il2CppArrayBase<Renderer> rs =
+                    Il2CppArrayBase<Renderer> renderers =
                         entity.Root.GetComponentsInChildren<Renderer>(true);
-                    for (int i = 0; i < rs.Length; i++)
+                    for (int i = 0; i < renderers.Length; i++)
                     {
-                        Renderer renderer = rs[i];
+                        Renderer renderer = renderers[i];
                         if (renderer == null) continue;
                         entity.HiddenBallRenderers.Add(renderer);
                         entity.HiddenBallRendererStates.Add(renderer.enabled);

@@ -42,8 +42,8 @@ internal sealed partial class ReplayPlayback
                         t = t * t * (3f - 2f * t);
                         // The ball sinks toward a point 1.35 units below the hole, stays visible
                         // while it moves, and is hidden once the emerge window ends.
-                        Vector3 hint = transit.HolePosition - Vector3.up * 1.35f;
-                        entity.Root.transform.position = Vector3.Lerp(transit.StartPosition, hint, t);
+                        Vector3 sinkTarget = transit.HolePosition - Vector3.up * 1.35f;
+                        entity.Root.transform.position = Vector3.Lerp(transit.StartPosition, sinkTarget, t);
                         transitHidden = false;
                     }
                     else

@@ -255,15 +255,15 @@ internal sealed partial class ReplayPlayback
     private void CycleSoftCameraLockTarget(int direction)
     {
         if (!_softBallLock || _focusEntityIds.Count == 0 || direction == 0) return;
-        int start = _focusEntityIds.IndexOf(_softBallReplayId);
+        int focusListIndex = _focusEntityIds.IndexOf(_softBallReplayId);
         // At most one full lap is tried, so when no candidate exists the current target is kept.
         for (int attempts = 0; attempts < _focusEntityIds.Count; attempts++)
         {
             // Without a current target the search begins at the first id when stepping forward or
             // at the last when stepping back.
-            if (start < 0) start = direction > 0 ? 0 : _focusEntityIds.Count - 1;
-            else start = (start + direction + _focusEntityIds.Count) % _focusEntityIds.Count;
-            int candidateId = _focusEntityIds[start];
+            if (focusListIndex < 0) focusListIndex = direction > 0 ? 0 : _focusEntityIds.Count - 1;
+            else focusListIndex = (focusListIndex + direction + _focusEntityIds.Count) % _focusEntityIds.Count;
+            int candidateId = _focusEntityIds[focusListIndex];
             if (_entities.TryGetValue(candidateId, out PlaybackEntity? entity) && IsFocusCandidate(entity))
             {
                 // Unless automatic ball focus is disabled, a beetle carrying
@@ -363,20 +363,20 @@ internal sealed partial class ReplayPlayback
         // Distances are squared throughout; 25f * 25f limits the freeze to balls within 25 units
         // of the goal.
         float focusedDistance = (focused.Root.transform.position - (Vector3)goalEvent.Position).sqrMagnitude;
-        float closestActiveBall = float.MaxValue;
+        float closestActiveBallDistance = float.MaxValue;
         foreach (PlaybackEntity entity in _entities.Values)
         {
             if (entity.Descriptor.Kind != ReplayEntityKind.Ball || entity.Root == null || !entity.Root.activeInHierarchy)
             {
                 continue;
             }
-            closestActiveBall = Mathf.Min(
-                closestActiveBall,
+            closestActiveBallDistance = Mathf.Min(
+                closestActiveBallDistance,
                 (entity.Root.transform.position - (Vector3)goalEvent.Position).sqrMagnitude);
         }
 
         // Only the ball nearest the goal event may freeze the camera.
-        if (focusedDistance > 25f * 25f || focusedDistance > closestActiveBall + 0.25f)
+        if (focusedDistance > 25f * 25f || focusedDistance > closestActiveBallDistance + 0.25f)
         {
             return;
         }
@@ -459,7 +459,7 @@ internal sealed partial class ReplayPlayback
 
         Vector3 missingPosition = missing.Root.transform.position;
         int best = -1;
-        float bestDistance = float.MaxValue;
+        float bestScore = float.MaxValue;
         // Only balls present in the current state set _statesA are considered.
         foreach (KeyValuePair<int, ReplayEntityState> pair in _statesA)
         {
@@ -477,9 +477,9 @@ internal sealed partial class ReplayPlayback
             // Balls of size 5 or more within 6 units get a 1000 bonus, which puts any such ball
             // ahead of every ball without it.
             float score = distance - (pair.Value.BallSize >= 5 && distance <= 6f * 6f ? 1000f : 0f);
-            if (score < bestDistance)
+            if (score < bestScore)
             {
-                bestDistance = score;
+                bestScore = score;
                 best = pair.Key;
             }
         }
@@ -562,8 +562,8 @@ internal sealed partial class ReplayPlayback
         {
             // The locked target is no longer a valid focus target; switch to
             // the visible target nearest the screen centre.
-            int visibleBallId = FindBestVisibleTargetForSoftLock();
-            if (visibleBallId >= 0) FocusReplayEntity(visibleBallId);
+            int visibleTargetId = FindBestVisibleTargetForSoftLock();
+            if (visibleTargetId >= 0) FocusReplayEntity(visibleTargetId);
             return;
         }
         // Focus moved to another entity, so the goal freeze no longer applies.
@@ -583,8 +583,8 @@ internal sealed partial class ReplayPlayback
             {
                 try
                 {
-                    var ballCamera = heldBall.Root.GetComponent<DungBall>();
-                    var ballTarget = ballCamera != null ? ballCamera.TryCast<ICameraTarget>() : null;
+                    var dungBall = heldBall.Root.GetComponent<DungBall>();
+                    var ballTarget = dungBall != null ? dungBall.TryCast<ICameraTarget>() : null;
                     if (ballTarget != null)
                     {
                         _spectatorActor.LockTarget(ballTarget);

@@ -72,12 +72,12 @@ internal sealed partial class ReplayPlayback
 
             if (line == null)
             {
-                // Despite its name this variable holds the new GameObject. It is hidden and never
-                // saved, and it is parented under the entity root so it goes away with that root.
-                var material = new GameObject(right ? "Replay_Longhorn_Right_Line" : "Replay_Longhorn_Left_Line");
-                material.hideFlags = HideFlags.HideAndDontSave;
-                material.transform.SetParent(entity.Root.transform, false);
-                line = material.AddComponent<LineRenderer>();
+                // The new GameObject is hidden and never saved, and it is parented under the entity
+                // root so it goes away with that root.
+                var lineObject = new GameObject(right ? "Replay_Longhorn_Right_Line" : "Replay_Longhorn_Left_Line");
+                lineObject.hideFlags = HideFlags.HideAndDontSave;
+                lineObject.transform.SetParent(entity.Root.transform, false);
+                line = lineObject.AddComponent<LineRenderer>();
                 // The first line renderer under the root supplies the look of the new line. This
                 // may be an unrelated line, and with none the Unity defaults stay.
                 var template = entity.Root.GetComponentInChildren<LineRenderer>(true);

@@ -789,20 +789,19 @@ internal sealed partial class ReplayPlayback
             float travel = abilityState == 1
                 ? entity.LonghornTravelDuration
                 : 0f;
-            float wobblePitch = abilityState >= 2
+            float wobbleMultiplier = abilityState >= 2
                 ? longhorn.pullAntennaeWobbleMult
                 : 1f;
             DriveLonghornHorn(entity, hornLeft, entity.LonghornLeftAnchor.transform,
-                travel, wobblePitch, entity.LonghornStateStartTime, false, false);
+                travel, wobbleMultiplier, entity.LonghornStateStartTime, false, false);
             DriveLonghornHorn(entity, hornRight, entity.LonghornRightAnchor.transform,
-                travel, wobblePitch, entity.LonghornStateStartTime, true, false);
+                travel, wobbleMultiplier, entity.LonghornStateStartTime, true, false);
         }
         else if (abilityState == 4)
         {
             LonghornHorn throwingHorn = alternate ? hornRight : hornLeft;
             GameObject throwingAnchor = alternate ? entity.LonghornRightAnchor : entity.LonghornLeftAnchor;
-            float duration = entity.LonghornTravelDuration;
-            DriveLonghornHorn(entity, throwingHorn, throwingAnchor.transform, duration, 1f,
+            DriveLonghornHorn(entity, throwingHorn, throwingAnchor.transform, entity.LonghornTravelDuration, 1f,
                 entity.LonghornStateStartTime, alternate, true);
             // Only the throwing horn is driven in state 4, so the other horn's line is hidden.
             SetLonghornLineVisible(alternate ? entity.LonghornLeftLine : entity.LonghornRightLine, false);

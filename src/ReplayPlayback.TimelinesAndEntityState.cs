@@ -134,7 +134,7 @@ internal sealed partial class ReplayPlayback
         TeamType scoringTeam = Il2Cpp.MatchStateController.GetOppositeTeam((TeamType)candidateGoal.Int0);
         ReplayGoalTriggerVolume? bestTriggerVolume = null;
         float bestTriggerDistanceSquared = float.MaxValue;
-        Vector3 goalPosition = (Vector3)candidateGoal.Position;
+        Vector3 goalPosition = candidateGoal.Position;
         for (int volumeIndex = 0; volumeIndex < _goalTriggerVolumes.Count; volumeIndex++)
         {
             ReplayGoalTriggerVolume candidateVolume = _goalTriggerVolumes[volumeIndex];
@@ -144,17 +144,17 @@ internal sealed partial class ReplayPlayback
             // Distance is measured from the recorded goal position to each trigger's bounds, and
             // the penalty below is added afterwards, so the comparison is always in squared units
             // plus the penalty.
-            float distanceToTrigger = ManagedSquaredDistanceToBounds(candidateVolume.Collider.bounds, goalPosition);
+            float triggerDistanceSquared = ManagedSquaredDistanceToBounds(candidateVolume.Collider.bounds, goalPosition);
             if (candidateVolume.OwnerTeam != scoringTeam)
             {
                 // A large finite penalty prefers the scoring team's trigger
                 // while still keeping an opposite one as a fallback.
-                distanceToTrigger += 100000f;
+                triggerDistanceSquared += 100000f;
             }
 
-            if (distanceToTrigger < bestTriggerDistanceSquared)
+            if (triggerDistanceSquared < bestTriggerDistanceSquared)
             {
-                bestTriggerDistanceSquared = distanceToTrigger;
+                bestTriggerDistanceSquared = triggerDistanceSquared;
                 bestTriggerVolume = candidateVolume;
             }
         }
@@ -225,10 +225,10 @@ internal sealed partial class ReplayPlayback
     {
         Vector3 min = bounds.min;
         Vector3 max = bounds.max;
-        float minRelative = point.x < min.x ? min.x - point.x : point.x > max.x ? point.x - max.x : 0f;
-        float minHeight = point.y < min.y ? min.y - point.y : point.y > max.y ? point.y - max.y : 0f;
-        float minOrthogonal = point.z < min.z ? min.z - point.z : point.z > max.z ? point.z - max.z : 0f;
-        return (minRelative * minRelative) + (minHeight * minHeight) + (minOrthogonal * minOrthogonal);
+        float gapX = point.x < min.x ? min.x - point.x : point.x > max.x ? point.x - max.x : 0f;
+        float gapY = point.y < min.y ? min.y - point.y : point.y > max.y ? point.y - max.y : 0f;
+        float gapZ = point.z < min.z ? min.z - point.z : point.z > max.z ? point.z - max.z : 0f;
+        return (gapX * gapX) + (gapY * gapY) + (gapZ * gapZ);
     }
 
     private static bool ManagedPointInsideCollider(UnityEngine.Collider collider, Vector3 point)
@@ -245,10 +245,10 @@ internal sealed partial class ReplayPlayback
                 // trigger are honoured. The small tolerance admits points right on a face.
                 Vector3 local = box.transform.InverseTransformPoint(point) - box.center;
                 Vector3 half = box.size * 0.5f;
-                const float ownerTolerance = 0.002f;
-                return Mathf.Abs(local.x) <= half.x + ownerTolerance
-                    && Mathf.Abs(local.y) <= half.y + ownerTolerance
-                    && Mathf.Abs(local.z) <= half.z + ownerTolerance;
+                const float faceTolerance = 0.002f;
+                return Mathf.Abs(local.x) <= half.x + faceTolerance
+                    && Mathf.Abs(local.y) <= half.y + faceTolerance
+                    && Mathf.Abs(local.z) <= half.z + faceTolerance;
             }
         }
         catch
@@ -274,7 +274,7 @@ internal sealed partial class ReplayPlayback
         // way; null if none is that close.
         const float pairingToleranceSeconds = 1f;
         ReplayEvent? best = null;
-        float best_diff = float.MaxValue;
+        float bestDiff = float.MaxValue;
 
         for (int eventIndex = 0; eventIndex < _data!.Events.Count; eventIndex++)
         {
@@ -283,10 +283,10 @@ internal sealed partial class ReplayPlayback
                 continue;
 
             float diff = MathF.Abs(candidate.Time - goalEvent.Time);
-            if (diff <= pairingToleranceSeconds && diff < best_diff)
+            if (diff <= pairingToleranceSeconds && diff < bestDiff)
             {
                 best = candidate;
-                best_diff = diff;
+                bestDiff = diff;
             }
         }
 
@@ -578,13 +578,13 @@ internal sealed partial class ReplayPlayback
         Transform t = entity.Root.transform;
         // The neighbouring samples feed a curve through a and b. At either end of the recording
         // the endpoint is repeated in place of the missing neighbour.
-        Vector3 p0 = previous != null ? previous.Position : a.Position;
-        Vector3 p1 = nextState != null ? nextState.Position : b.Position;
-        t.position = InterpolatePosition(p0, a.Position, b.Position, p1, alpha);
+        Vector3 previousPosition = previous != null ? previous.Position : a.Position;
+        Vector3 nextPosition = nextState != null ? nextState.Position : b.Position;
+        t.position = InterpolatePosition(previousPosition, a.Position, b.Position, nextPosition, alpha);
         t.rotation = UnityEngine.Quaternion.Slerp(a.Rotation, b.Rotation, alpha);
-        Vector3 s0 = previous != null ? previous.Scale : a.Scale;
-        Vector3 s1 = nextState != null ? nextState.Scale : b.Scale;
-        t.localScale = InterpolatePosition(s0, a.Scale, b.Scale, s1, alpha);
+        Vector3 previousScale = previous != null ? previous.Scale : a.Scale;
+        Vector3 nextScale = nextState != null ? nextState.Scale : b.Scale;
+        t.localScale = InterpolatePosition(previousScale, a.Scale, b.Scale, nextScale, alpha);
 
         // Cosmetic setup runs once per activation of a beetle and is gated by this flag.
         if (!entity.CosmeticsAppliedActive && entity.Descriptor.Kind == ReplayEntityKind.Beetle)
@@ -856,7 +856,7 @@ internal sealed partial class ReplayPlayback
                             animator.SetLayerWeight(layer, weight);
                             animator.Play(current.FullPathHash, layer, normalized);
                             if (hasTransition && nextPathHash != 0)
-                                animator.CrossFade(nextPathHash, 1f, layer, nextNormalized, Mathf.Clamp01((float)transition));
+                                animator.CrossFade(nextPathHash, 1f, layer, nextNormalized, Mathf.Clamp01(transition));
                             updated = true;
                         }
                         catch

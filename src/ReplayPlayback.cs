@@ -5,7 +5,6 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Il2Cpp;
 using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppSteamworks;
 using MelonLoader;
 
@@ -196,7 +195,7 @@ namespace BeetleballReplayMod
             state = null;
             if (_data == null) return false;
 
-            int englishId = -1;
+            int hudTargetId = -1;
             // Free camera has no subject, so no HUD target is reported.
             if (CameraMode == ReplayCameraMode.Free) return false;
 
@@ -204,17 +203,17 @@ namespace BeetleballReplayMod
             {
                 int focused = _focusEntityIds[_focusIndex];
                 var focusedDescriptor = FindDescriptor(focused);
-                if (focusedDescriptor != null && focusedDescriptor.Kind == ReplayEntityKind.Beetle) englishId = focused;
+                if (focusedDescriptor != null && focusedDescriptor.Kind == ReplayEntityKind.Beetle) hudTargetId = focused;
                 else if (focusedDescriptor != null && focusedDescriptor.Kind == ReplayEntityKind.Ball)
                 {
                     // A focused ball can also be a dropped ball with no holder.
                     // Do not fall through to another player in that case: the HUD
                     // must follow the player actually holding the ball.
-                    englishId = FindBallHolder(focused);
+                    hudTargetId = FindBallHolder(focused);
                 }
             }
 
-            if (englishId < 0 && CameraMode == ReplayCameraMode.Recorded)
+            if (hudTargetId < 0 && CameraMode == ReplayCameraMode.Recorded)
             {
                 ulong localSteamId = 0;
                 try { localSteamId = (ulong)SteamClient.SteamId; } catch { }
@@ -223,24 +222,24 @@ namespace BeetleballReplayMod
                     if (_data.Entities[i].Kind != ReplayEntityKind.Beetle) continue;
                     if (_data.Entities[i].IsLocalPlayer || (localSteamId != 0 && _data.Entities[i].SteamId == localSteamId))
                     {
-                        englishId = _data.Entities[i].ReplayId;
+                        hudTargetId = _data.Entities[i].ReplayId;
                         // Keep scanning if the local beetle has no state in this frame, so a later
                         // matching entry that does can win.
-                        if (TryGetCurrentState(englishId, out _)) break;
+                        if (TryGetCurrentState(hudTargetId, out _)) break;
                     }
                     // Fallback: when no local beetle is found, the first beetle in the entity list
                     // becomes the HUD target.
-                    if (englishId < 0) englishId = _data.Entities[i].ReplayId;
+                    if (hudTargetId < 0) hudTargetId = _data.Entities[i].ReplayId;
                 }
             }
 
             for (int i = 0; i < _data.Entities.Count; i++)
             {
-                if (_data.Entities[i].ReplayId != englishId) continue;
+                if (_data.Entities[i].ReplayId != hudTargetId) continue;
                 descriptor = _data.Entities[i];
                 break;
             }
-            return descriptor != null && TryGetCurrentState(englishId, out state);
+            return descriptor != null && TryGetCurrentState(hudTargetId, out state);
         }
 
         internal bool IsPotatoHudTarget(ReplayEntityDescriptor descriptor)
@@ -470,7 +469,7 @@ namespace BeetleballReplayMod
             // arriving while not loading, is ignored and reported as not handled.
             if (!_sceneLoading || _data == null || !string.Equals(sceneName, _data.MapScene, StringComparison.Ordinal)) return false;
             DisableSceneNetworking(sceneName);
-            CreatePlaybackEntities();
+            BuildEntityCatalogue();
             CreateCamera();
             CreateNativeSpectator();
             BuildGoalTriggerVolumeCache();
@@ -604,7 +603,7 @@ namespace BeetleballReplayMod
         internal bool ShouldSuppressCameraPanning(Il2Cpp.PlayerCamera camera)
         {
             // Suppress only the active replay camera while a replay menu is open.
-            return IsActive && _menuOpen && camera != null && _nativePlayerCamera != null && ((Il2CppObjectBase)camera).Pointer == ((Il2CppObjectBase)_nativePlayerCamera).Pointer;
+            return IsActive && _menuOpen && camera != null && _nativePlayerCamera != null && camera.Pointer == _nativePlayerCamera.Pointer;
         }
 
         public void TogglePause()

@@ -155,8 +155,7 @@ namespace BeetleballReplayMod
             // Duration is the time of the last frame. With no frames it keeps its default.
             if (Data.Frames.Count > 0)
             {
-                ReplayFrame finalFrame = Data.Frames[Data.Frames.Count - 1];
-                Data.Duration = finalFrame.Time;
+                Data.Duration = Data.Frames[Data.Frames.Count - 1].Time;
             }
 
             // Goal events are rebuilt from score changes before the data is handed out. The count
@@ -425,23 +424,22 @@ namespace BeetleballReplayMod
         /// </summary>
         private float FindPreGoalBookmarkTime()
         {
-            // Despite its name, this ends up holding the most recent goal, because the search runs
-            // backwards.
-            float firstGoalTime = float.NaN;
+            // The search runs backwards, so this holds the most recent goal.
+            float latestGoalTime = float.NaN;
             for (int i = Data.Events.Count - 1; i >= 0; i--)
             {
                 if (Data.Events[i].Kind == ReplayEventKind.Goal)
                 {
-                    firstGoalTime = Data.Events[i].Time;
+                    latestGoalTime = Data.Events[i].Time;
                     break;
                 }
             }
-            if (!float.IsNaN(firstGoalTime))
+            if (!float.IsNaN(latestGoalTime))
             {
                 for (int i = Data.Frames.Count - 1; i >= 0; i--)
                 {
                     // The 0.0001 s margin skips a frame sampled at the same instant as the goal.
-                    if (Data.Frames[i].Time < firstGoalTime - 0.0001f)
+                    if (Data.Frames[i].Time < latestGoalTime - 0.0001f)
                     {
                         return Data.Frames[i].Time;
                     }
@@ -563,15 +561,13 @@ namespace BeetleballReplayMod
             }
 
             // Stays 0 when no Goal is found above the effect object or the lookup throws.
-            int scoringTeam = 0;
+            int goalOwnerTeam = 0;
             try
             {
                 Goal goal = effectObject.GetComponentInParent<Goal>();
                 if (goal != null)
                 {
-                    // The goal's owner team is stored here in the field labelled as the scoring
-                    // team.
-                    scoringTeam = (int)goal.OwnerTeam;
+                    goalOwnerTeam = (int)goal.OwnerTeam;
                 }
             }
             catch
@@ -594,7 +590,7 @@ namespace BeetleballReplayMod
             {
                 Time = CurrentTime,
                 Kind = ReplayEventKind.GoalExplosion,
-                Int0 = scoringTeam,
+                Int0 = goalOwnerTeam,
                 ULong0 = lastTouchedBluePlayerClientId,
                 ULong1 = lastTouchedRedPlayerClientId,
                 Position = position,
@@ -2683,8 +2679,8 @@ namespace BeetleballReplayMod
                         int fullCharges = charging.FullCharges;
                         // With 3 charges, 1 full, and the timer 40% done, the fill runs from 1/3
                         // toward 2/3 and gives about 0.33 + 0.4 * 0.33 = 0.47.
-                        float start = Mathf.Clamp01((float)fullCharges / (float)maxCharges);
-                        float end = Mathf.Clamp01((float)(fullCharges + 1) / (float)maxCharges);
+                        float start = Mathf.Clamp01((float)fullCharges / maxCharges);
+                        float end = Mathf.Clamp01((float)(fullCharges + 1) / maxCharges);
                         return Mathf.Lerp(start, end, Mathf.Clamp01(progress));
                     }
                     return Mathf.Clamp01(progress);
